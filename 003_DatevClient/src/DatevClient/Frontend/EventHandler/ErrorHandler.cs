@@ -1,0 +1,40 @@
+using DatevClient.Frontend.Api;
+using DatevClient.Service;
+using DatevClient.Service.Api.EventHandler;
+using Ninject;
+using Error = DatevClient.Service.Api.EventHandler.Error;
+using Resources = DatevClient.Frontend.Resources.i18n.messages;
+
+namespace DatevClient.Frontend.EventHandler
+{
+	class ErrorHandler : IErrorHandler
+	{
+		[Inject]
+		public App app { private get; set; }
+
+		public void Show(Error error)
+		{
+			// -1 is the exit code for "show only". ShowAndExit passes the caller's code instead.
+			ShowErrorWindow(error, -1);
+		}
+
+		public void ShowAndExit(Error error, int exitCode)
+		{
+			ShowErrorWindow(error, exitCode);
+		}
+
+		private void ShowErrorWindow(Error error, int exitCode)
+		{
+			// Error values other than these two show no window.
+			switch (error)
+			{
+				case Error.DatevNotInstalled:
+					app.InvokeIfNeeded(() => Ninjector.GetKernel().Get<IErrorWindow>().Show(Resources.DatevNotInstalled, exitCode));
+					break;
+				case Error.DatevInactive:
+					app.InvokeIfNeeded(() => Ninjector.GetKernel().Get<IErrorWindow>().Show(Resources.ErrorDatevInactive, exitCode));
+					break;
+			}
+		}
+	}
+}
