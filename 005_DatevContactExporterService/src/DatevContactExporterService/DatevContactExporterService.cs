@@ -26,6 +26,7 @@ namespace DatevContactExporterService {
         public ICommandService commandComponent { private get; set; }
 
         public DatevContactExporterService() {
+            InitializeComponent();
             // Off so ServiceBase writes no automatic start and stop entries.
             AutoLog = false;
             EventLog l = Ninjector.GetKernel().Get<EventLog>();

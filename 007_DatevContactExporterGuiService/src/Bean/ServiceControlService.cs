@@ -65,14 +65,14 @@ namespace DatevContactExporterGui.Service.Bean
         public bool PerformDataExport()
         {
             log.Info("Trigger SDD data export.");
-            return CallMethod(ServiceMethod.CallPerformDataExport);
+            return CallMethod(ServiceMethod.EXPORT_DATA);
         }
 
         /// <see cref="IServiceControlService.ReloadConfiguration"/>
         public bool ReloadConfiguration()
         {
             log.Info("Trigger configuration reload.");
-            return CallMethod(ServiceMethod.CallReloadConfiguration);
+            return CallMethod(ServiceMethod.RELOAD_CONFIGURATION);
         }
 
         /// <summary>

@@ -140,10 +140,10 @@ namespace DatevContactExporterService.Component {
                 // leaves 3 to delete.
                 count.Deleted = sfInstitutions.Count;
 
-                // Adds run before removals; removals are passed the remaining names, not the phone
-                // numbers.
+                // Adds run before removals; removals are passed the remaining phone numbers, the keys
+                // of the phonebook.
                 moduleComponent.AddInstitutions(config, toCreate);
-                moduleComponent.RemoveInstitutions(config, sfInstitutions.Values.ToList());
+                moduleComponent.RemoveInstitutions(config, sfInstitutions.Keys.ToList());
             }
             else {
                 List<DatevClient.DatevSddModel.DatevContact> sddContacts = sddComponent.FetchAddressees();
@@ -175,9 +175,9 @@ namespace DatevContactExporterService.Component {
                 count.Deleted = sfAddressees.Count;
 
                 // Same order as institutions: upserts first, then removal of stale entries by
-                // name.
+                // number.
                 moduleComponent.AddAddressees(config, toCreate);
-                moduleComponent.RemoveAddressees(config, sfAddressees.Values.ToList());
+                moduleComponent.RemoveAddressees(config, sfAddressees.Keys.ToList());
             }
 
             return count;
