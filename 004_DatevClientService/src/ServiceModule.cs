@@ -8,7 +8,6 @@ using LicenseProxyClient.Api;
 using Ninject.Modules;
 using de.starface.integration.uci.java.v30.messages.events;
 using de.starface.integration.uci.v30.client;
-using DatevClient.Starface.Model;
 using DatevClient.Service.Model;
 
 namespace DatevClient.Service
@@ -33,7 +32,7 @@ namespace DatevClient.Service
             Bind<DatevSddComponent>().To<DatevSddComponent>().InSingletonScope();
 
             Bind<LicenseWarningComponent>().To<LicenseWarningComponent>().InSingletonScope();
-            Bind<LicenseProxyComponent>().To<LicenseProxyComponent>().InSingletonScope();
+            Bind<LicenseProxyClient.Api.LicenseProxyComponent, License.LicenseProxyComponent>().To<License.LicenseProxyComponent>().InSingletonScope();
             Bind<LicenseComponent>().To<LicenseComponent>().InSingletonScope();
 
             // The UCI event interfaces resolve to the same singleton as the component, so event

@@ -56,8 +56,7 @@ namespace DatevClient.Service.Component
         /// <param name="callEvent">A call event.</param>
         public void HandleCallEvent(CallEvent callEvent)
         {
-            // Every method that reads or writes knownCalls holds this lock except SelectContact,
-            // which runs without it.
+            // Every method that reads or writes knownCalls holds this lock.
             Monitor.Enter(lockObj);
             try
             {
@@ -263,6 +262,7 @@ namespace DatevClient.Service.Component
         /// <param name="contact">The contact to select.</param>
         public void SelectContact(Guid callId, DatevContact contact)
         {
+            Monitor.Enter(lockObj);
             try
             {
                 var datevCtiData = callDataComponent.SelectContact(callId, contact);
@@ -294,6 +294,7 @@ namespace DatevClient.Service.Component
             }
             finally
             {
+                Monitor.Exit(lockObj);
             }
         }
 

@@ -1,6 +1,6 @@
-using DatevClient.DatevSddModel.Phonenumber;
+using static DatevClient.DatevSddModel.Phonenumber;
 using DatevClient.Service.Api.EventHandler;
-using DatevClient.Service.Api.Exceptions;
+using DatevClient.Service.Api.Exception;
 using DatevClient.Service.Api.Model;
 using DatevClient.Starface.Api;
 using log4net;

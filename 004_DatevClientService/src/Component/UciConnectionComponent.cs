@@ -4,10 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
-using DatevClient.DatevSddModel.Util;
 using log4net;
 using DatevClient.Service.Api.EventHandler;
-using DatevClient.Service.Api.Exceptions;
+using DatevClient.Service.Api.Exception;
 using DatevClient.Starface.Api;
 using Ninject;
 

@@ -85,16 +85,15 @@ namespace DatevClient.Service.Component
             rwl.AcquireWriterLock(LOCK_TIMEOUT);
             try
             {
-                // Change notifications update only the prefix; the country code stays as last
-                // fetched.
                 linePrefix = glc.getExternalPrefix();
+                countryCode = glc.getCountryCode();
             }
             finally
             {
                 rwl.ReleaseWriterLock();
             }
 
-            log.Debug(String.Format("Received new line configuration. External line prefix is '{0}'.", glc.getExternalPrefix()));
+            log.Debug(String.Format("Received new line configuration. External line prefix is '{0}', country code is '{1}'.", glc.getExternalPrefix(), glc.getCountryCode()));
         }
     }
 }

@@ -81,15 +81,12 @@ namespace DatevClient.Service.License
                         Properties.Settings.Default.LicenseVersion = licenseVersion.ToString();
                         Properties.Settings.Default.Save();
                         log.Info("Product licensed.");
-                        // Every successful call creates a new timer without stopping the old one,
-                        // so calling this more than once leaves earlier timers running.
                         ScheduleRefresh(); // Refresh every 10 min in a background thread
 
                         // Warn if the license will expire soon.
-                        if (response.ValidUntil == null || response.ValidUntil > DateTime.Now.AddDays(15))
+                        if (response.ValidUntil == null || response.ValidUntil > DateTime.Now.AddDays(WARNING_BEFORE_DAYS))
                             return licenseVersion;
-                        // A licence with no end date never warns. The check uses 15 days although
-                        // WARNING_BEFORE_DAYS is 14.
+                        // A licence with no end date never warns.
                         warningComponent.ShowExpirationWarning((DateTime) response.ValidUntil);
                         return licenseVersion;
                     case ResponseCode.LICENSE_EXPIRED:
@@ -162,6 +159,8 @@ namespace DatevClient.Service.License
         // Refresh startup methods
         private void ScheduleRefresh()
         {
+            // A timer left from an earlier successful request is stopped first.
+            StopRefresh();
             // Elapsed runs on a thread-pool thread, and AutoReset is on by default, so the refresh
             // repeats every 10 minutes.
             timer = new Timer(REFRESH_RATE);

@@ -128,11 +128,11 @@ namespace DatevClient.Service.Api.Model
                 return null;
             }
 
-            // Only one character is removed, whatever the prefix length, and only from numbers
-            // longer than four characters, e.g. "00301234" with prefix "0" gives "0301234".
+            // The prefix is removed only from numbers longer than four characters, e.g. "00301234"
+            // with prefix "0" gives "0301234".
             if (!string.IsNullOrWhiteSpace(linePrefix) && number.Length > 4 && number.StartsWith(linePrefix))
             {
-                return number.Substring(1);
+                return number.Substring(linePrefix.Length);
             }
             return number;
         }

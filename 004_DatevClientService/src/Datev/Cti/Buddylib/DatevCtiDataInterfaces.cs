@@ -8,7 +8,6 @@ namespace Datev.Cti.Buddylib
   /// </summary>
   [System.Runtime.InteropServices.Guid("A4F23D58-64A0-412B-8A9A-0088026DC967")]
   [System.Runtime.InteropServices.ComImport]
-  [System.Runtime.InteropServices.TypeIdentifier]
   public interface IDatevCtiData
   {
     /// <summary>
@@ -68,7 +67,6 @@ namespace Datev.Cti.Buddylib
   [System.Runtime.InteropServices.Guid("9B1B44F5-222A-49A1-A200-56DE9DF10676")]
   [System.Runtime.InteropServices.ComImport]
   [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
-  [System.Runtime.InteropServices.TypeIdentifier]
   public interface IDatevCtiHistory
   {
     /// <summary>
@@ -85,7 +83,6 @@ namespace Datev.Cti.Buddylib
   /// </summary>
   [System.Runtime.InteropServices.Guid("2C706C43-A0E8-4B18-98C2-BF1629AAD7C4")]
   [System.Runtime.InteropServices.ComImport]
-  [System.Runtime.InteropServices.TypeIdentifier]
   public interface IDatevCtiNotification
   {
     /// <summary>

@@ -7,7 +7,7 @@ namespace Datev.Cti.Buddylib
     /// <summary>
     /// COM enum order fixes the values: absence 0, offered 1, connected 2, finished 3.
     /// </summary>
-    [Guid("49ED95EB-15C7-4D88-9BA9-C0B77553F096"), TypeIdentifier("7B4140CC-B0A3-4766-A412-AC7BB5EE85B1", "Datev.Cti.Buddylib.ENUM_CALLSTATE")]
+    [Guid("49ED95EB-15C7-4D88-9BA9-C0B77553F096")]
     public enum ENUM_CALLSTATE
     {
         eCSAbsence,

@@ -7,7 +7,7 @@ namespace Datev.Cti.Buddylib
     /// <summary>
     /// COM enum order fixes the values: unknown 0, incoming 1, outgoing 2.
     /// </summary>
-    [TypeIdentifier("7B4140CC-B0A3-4766-A412-AC7BB5EE85B1", "Datev.Cti.Buddylib.ENUM_DIRECTION"), Guid("9B96B7A5-F77C-4D9C-AD68-C2F2477A3CC4")]
+    [Guid("9B96B7A5-F77C-4D9C-AD68-C2F2477A3CC4")]
     public enum ENUM_DIRECTION
     {
         eDirUnknown,

@@ -8,7 +8,7 @@ namespace Datev.Cti.Buddylib
     /// Interface the suite calls for dial requests; method order and GUID must match the type
     /// library.
     /// </summary>
-    [TypeIdentifier, Guid("867665AF-5040-4134-8D8D-3B7E9013EA12"), ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [Guid("867665AF-5040-4134-8D8D-3B7E9013EA12"), ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IDatevCtiControl
     {
         /// <summary>
