@@ -37,7 +37,7 @@ namespace DatevClient.Frontend.Controller
 
         [Inject] public App app { private get; set; }
         [Inject] public IAutostartService autostartService { private get; set; }
-        [Inject] public ICyterenService cyterenService { private get; set; }
+        [Inject] public IStarfaceService cyterenService { private get; set; }
         [Inject] public IWarningHandler warningHandler { private get; set; }
 
         /// <summary>
@@ -46,14 +46,14 @@ namespace DatevClient.Frontend.Controller
         /// </summary>
         public string CyterenHost
         {
-            get { return Settings.Default.CyterenHost; }
-            set { Settings.Default.CyterenHost = value; }
+            get { return Settings.Default.StarfaceHost; }
+            set { Settings.Default.StarfaceHost = value; }
         }
 
         public string CyterenLoginId
         {
-            get { return Settings.Default.CyterenLoginId; }
-            set { Settings.Default.CyterenLoginId = value; }
+            get { return Settings.Default.StarfaceLoginId; }
+            set { Settings.Default.StarfaceLoginId = value; }
         }
 
         public bool IgnoreIncomingCalls
@@ -175,7 +175,7 @@ namespace DatevClient.Frontend.Controller
             ResizeMode = ResizeMode.NoResize;
             // PasswordBox.Password is not bindable, so the stored password is copied in by hand
             // here and in ReloadAllBindings.
-            CyterenPasswordBox.Password = Settings.Default.CyterenPassword;
+            CyterenPasswordBox.Password = Settings.Default.StarfacePassword;
             SetAutostartCheck();
             Activate();
         }
@@ -205,7 +205,7 @@ namespace DatevClient.Frontend.Controller
             }
             // The password is copied into settings before connecting, so Connect can use the value
             // just typed.
-            Settings.Default.CyterenPassword = CyterenPasswordBox.Password;
+            Settings.Default.StarfacePassword = CyterenPasswordBox.Password;
             if (cyterenService.Connected())
             {
                 Settings.Default.Save();
@@ -222,9 +222,9 @@ namespace DatevClient.Frontend.Controller
                     {
                         cyterenService.Connect();
                     }
-                    catch (CyterenConnectionException)
+                    catch (StarfaceConnectionException)
                     {
-                        warningHandler.ShowWarning(Warning.USER_LOGIN_FAILED);
+                        warningHandler.ShowWarning(Warning.STARFACE_UNREACHABLE);
                     }
                     finally
                     {
@@ -238,7 +238,7 @@ namespace DatevClient.Frontend.Controller
 
         private void ReloadAllBindings()
         {
-            CyterenPasswordBox.Password = Settings.Default.CyterenPassword;
+            CyterenPasswordBox.Password = Settings.Default.StarfacePassword;
             ReloadBindings<TextBox>();
             ReloadBindings<CheckBox>();
             SetAutostartCheck();

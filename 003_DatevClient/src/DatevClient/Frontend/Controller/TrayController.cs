@@ -40,7 +40,7 @@ namespace DatevClient.Frontend.Controller
 
         [Inject] public App app { private get; set; }
         [Inject] public ISettingsWindow settingsWindow { private get; set; }
-        [Inject] public ICyterenService cyterenService { private get; set; }
+        [Inject] public IStarfaceService cyterenService { private get; set; }
         [Inject] public IWarningHandler warningHandler { private get; set; }
 
         public TrayController()
@@ -65,11 +65,11 @@ namespace DatevClient.Frontend.Controller
             quit.Click += Close;
 
             connectItem = new MenuItem();
-            connectItem.Header = i18n.messages.ConnectCyteren;
+            connectItem.Header = i18n.messages.ConnectStarface;
             connectItem.Click += ConnectCyteren;
 
             disconnectItem = new MenuItem();
-            disconnectItem.Header = i18n.messages.DisconnectCyteren;
+            disconnectItem.Header = i18n.messages.DisconnectStarface;
             disconnectItem.Click += DisconnectCyteren;
 
             openCallWindowItem = new MenuItem();
@@ -112,9 +112,9 @@ namespace DatevClient.Frontend.Controller
                 {
                     cyterenService.Connect();
                 }
-                catch (CyterenConnectionException)
+                catch (StarfaceConnectionException)
                 {
-                    warningHandler.ShowWarning(Warning.USER_LOGIN_FAILED);
+                    warningHandler.ShowWarning(Warning.STARFACE_UNREACHABLE);
                 }
             }).Start();
         }
@@ -178,7 +178,7 @@ namespace DatevClient.Frontend.Controller
                 this.contact = contact;
             }
             app.InvokeIfNeeded(() => {
-                openCallWindowItem.IsEnabled = !CallState.CONNECTED.Equals(callEvent.State) && !CallState.FINISHED.Equals(callEvent.State);
+                openCallWindowItem.IsEnabled = !CallState.CONNECTED.Equals(callEvent.State) && !CallState.HANGUP.Equals(callEvent.State);
             });
         }
 

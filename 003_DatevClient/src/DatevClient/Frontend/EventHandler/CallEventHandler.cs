@@ -5,7 +5,7 @@ using DatevClient.Service;
 using DatevClient.Service.Api;
 using DatevClient.Service.Api.EventHandler;
 using DatevClient.Service.Api.Model;
-using DatevClient.Service.CtiData;
+using DatevClient.Service.Model;
 using DatevClient.Service.Properties;
 using Datev.Cti.Buddylib;
 using Hardcodet.Wpf.TaskbarNotification;
@@ -65,13 +65,13 @@ namespace DatevClient.Frontend.EventHandler
             // Offered and Ringing share the same text, so a balloon for either state reads the
             // same; every state looked up later through msg must be one of these seven or the
             // indexer throws KeyNotFoundException.
-            msg.Add(CallState.Offered, messages.Ringing);
-            msg.Add(CallState.Ringing, messages.Ringing);
-            msg.Add(CallState.Connected, messages.Connected);
-            msg.Add(CallState.Redirected, messages.Redirected);
-            msg.Add(CallState.Transferred, messages.Transferred);
-            msg.Add(CallState.Finished, messages.Finished);
-            msg.Add(CallState.Missed, messages.Missed);
+            msg.Add(CallState.RINGBACK, messages.Ringing);
+            msg.Add(CallState.RINGING, messages.Ringing);
+            msg.Add(CallState.CONNECTED, messages.Connected);
+            msg.Add(CallState.REDIRECTED, messages.Redirected);
+            msg.Add(CallState.TRANSFERED, messages.Transferred);
+            msg.Add(CallState.HANGUP, messages.Finished);
+            msg.Add(CallState.UNANSWERED, messages.Missed);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace DatevClient.Frontend.EventHandler
                 {
                     // Show notification of first ring, incoming redirect or outgoing calls
                     // If NotifyOnlyIncomingCalls option is set, then suppress notification on offered call states (e.g. outgoing calls)
-                    if (CallState.Ringing.Equals(callEvent.State) || (CallState.Redirected.Equals(callEvent.State)) || (CallState.Offered.Equals(callEvent.State) && !Settings.Default.NotifyOnlyIncomingCalls))
+                    if (CallState.RINGING.Equals(callEvent.State) || (CallState.REDIRECTED.Equals(callEvent.State)) || (CallState.RINGBACK.Equals(callEvent.State) && !Settings.Default.NotifyOnlyIncomingCalls))
                     {
                         // Title is the localized state text; body is the addressee name and the
                         // called number on two lines.

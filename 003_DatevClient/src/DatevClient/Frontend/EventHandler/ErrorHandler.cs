@@ -28,10 +28,10 @@ namespace DatevClient.Frontend.EventHandler
 			// Error values other than these two show no window.
 			switch (error)
 			{
-				case Error.DatevNotInstalled:
+				case Error.DATEV_NOT_INSTALLED:
 					app.InvokeIfNeeded(() => Ninjector.GetKernel().Get<IErrorWindow>().Show(Resources.DatevNotInstalled, exitCode));
 					break;
-				case Error.DatevInactive:
+				case Error.DATEV_INACTIVE:
 					app.InvokeIfNeeded(() => Ninjector.GetKernel().Get<IErrorWindow>().Show(Resources.ErrorDatevInactive, exitCode));
 					break;
 			}

@@ -47,37 +47,37 @@ namespace DatevClient.Frontend.EventHandler
 			string format;
 			switch (warning)
 			{
-				case Warning.License_Expiration:
+				case Warning.LICENSE_EXPIRATION:
 					format = Resources.LicenseExpiration;
 					break;
-				case Warning.License_Expired:
+				case Warning.LICENSE_EXPIRED:
 					format = Resources.LicenseExpired;
 					break;
-				case Warning.License_VersionNotLicensed:
+				case Warning.LICENSE_VERSION_NOT_LICENSED:
 					format = Resources.LicenseVersionNotLicensed;
 					break;
-				case Warning.License_VersionTooOld:
+				case Warning.LICENSE_VERSION_TOO_OLD:
 					format = Resources.LicenseVersionTooOld;
 					break;
-				case Warning.License_VersionTooNew:
+				case Warning.LICENSE_VERSION_TOO_NEW:
 					format = Resources.LicenseVersionTooNew;
 					break;
-				case Warning.License_MaxUsersExceeded:
+				case Warning.LICENSE_MAX_USERS_EXCEEDED:
 					format = Resources.LicenseMaxUsersExceeded;
 					break;
-				case Warning.License_ProductNotCloudReady:
+				case Warning.LICENSE_PRODUCT_NOT_CLOUD_READY:
 					format = Resources.LicenseProductNotCloudReady;
 					break;
-				case Warning.License_ServerResponse:
+				case Warning.LICENSE_SERVER_RESPONSE:
 					format = Resources.LicenseServerResponse;
 					break;
-				case Warning.License_ServerUnreachable:
+				case Warning.LICENSE_SERVER_UNREACHABLE:
 					format = Resources.LicenseServerUnreachable;
 					break;
-				case Warning.License_NoLicenseFile:
+				case Warning.LICENSE_NO_LICENSE_FILE:
 					format = Resources.LicenseNoLicenseFile;
 					break;
-				case Warning.Starface_NotReachable:
+				case Warning.STARFACE_UNREACHABLE:
 					format = Resources.StarfaceNotReachable;
 					break;
 				// Any warning not listed falls back to the LicenseBadFeeling text.
