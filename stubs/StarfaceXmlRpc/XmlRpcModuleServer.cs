@@ -271,15 +271,10 @@ namespace StarfaceXmlRpc
                 case int i:
                     return $"<value><int>{i}</int></value>";
                 case Dictionary<string, object> map:
-                    return "<value><struct>" + string.Concat(map.Select(m => $"<member><name>{Escape(m.Key)}</name>{WriteValue(m.Value)}</member>")) + "</struct></value>";
+                    return "<value><struct>" + string.Concat(map.Select(m => $"<member><name>{SecurityElement.Escape(m.Key)}</name>{WriteValue(m.Value)}</member>")) + "</struct></value>";
                 default:
-                    return $"<value><string>{Escape((string)value)}</string></value>";
+                    return $"<value><string>{SecurityElement.Escape((string)value)}</string></value>";
             }
-        }
-
-        private static string Escape(string text)
-        {
-            return SecurityElement.Escape(text);
         }
     }
 }
