@@ -45,6 +45,12 @@ namespace DatevClient.Frontend.Controller
         [Inject]
         public ISelectionNeededEventHandler selectionNeededEventHandler { private get; set; }
 
+        [Inject]
+        public IDatevCtiService ctiService { private get; set; }
+
+        [Inject]
+        public ICallEventHandler callEventHandler { private get; set; }
+
         private IDatevCtiData datevCtiData;
         private String callState;
         private DatevContact contact;

@@ -1,5 +1,6 @@
 using DatevClient.Frontend.Api;
 using DatevClient.Frontend.Resources.i18n;
+using i18n = DatevClient.Frontend.Resources.i18n;
 using DatevClient.Frontend.Util;
 using DatevClient.Service;
 using DatevClient.Service.Api;
@@ -149,7 +150,7 @@ namespace DatevClient.Frontend.Controller
         {
             app.InvokeIfNeeded(() =>
             {
-                LicenseVersion licenseVersion = LicenseVersion.Parse(Settings.Default.LicenseVersion);
+                LicenseVersion licenseVersion = (LicenseVersion)Enum.Parse(typeof(LicenseVersion), Settings.Default.LicenseVersion);
                 // Automatic send and auto-open options stay disabled unless the stored license
                 // parses as the full version.
                 FullVersionOptionsCanvas.IsEnabled = LicenseVersion.FULL.Equals(licenseVersion);

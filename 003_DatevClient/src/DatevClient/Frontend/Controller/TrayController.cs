@@ -2,6 +2,7 @@ using Datev.Cti.Buddylib;
 using DatevClient.DatevSddModel;
 using DatevClient.Frontend.Api;
 using DatevClient.Frontend.Resources.i18n;
+using i18n = DatevClient.Frontend.Resources.i18n;
 using DatevClient.Service.Api;
 using DatevClient.Service.Api.EventHandler;
 using DatevClient.Service.Api.Exception;
@@ -42,6 +43,7 @@ namespace DatevClient.Frontend.Controller
         [Inject] public ISettingsWindow settingsWindow { private get; set; }
         [Inject] public IStarfaceService cyterenService { private get; set; }
         [Inject] public IWarningHandler warningHandler { private get; set; }
+        [Inject] public ICallEventHandler callEventHandler { private get; set; }
 
         public TrayController()
         {

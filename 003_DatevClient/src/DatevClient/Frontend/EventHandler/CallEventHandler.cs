@@ -20,7 +20,7 @@ namespace DatevClient.Frontend.EventHandler
     /// <summary>
     /// Handles all occurring incoming call events.
     /// </summary>
-    partial class CallEventHandler
+    partial class CallEventHandler : ICallEventHandler
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -41,6 +41,12 @@ namespace DatevClient.Frontend.EventHandler
         /// </summary>
         [Inject]
         public ISelectionNeededEventHandler selectionNeededEventHandler { private get; set; }
+
+        /// <summary>
+        /// <see cref="IDatevCtiService"/>
+        /// </summary>
+        [Inject]
+        public IDatevCtiService datevCtiService { private get; set; }
 
         /// <summary>
         /// Contains all open or pending open <see cref="ICallWindow"/> for each call id. It contains a tuple of <see cref="ICallWindow"/> and <see cref="IDatevCtiData"/>. Also it contains a flag whether the window is still pending to be opened or updated.

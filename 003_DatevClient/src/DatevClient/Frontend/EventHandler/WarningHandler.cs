@@ -3,10 +3,11 @@ using DatevClient.Service;
 using DatevClient.Service.Api.EventHandler;
 using Ninject;
 using System;
-using Resources = DatevClient.Frontend.Resources.i18n.messages;
 
 namespace DatevClient.Frontend.EventHandler
 {
+	using Resources = DatevClient.Frontend.Resources.i18n.messages;
+
 	class WarningHandler : IWarningHandler
 	{
 		[Inject]
