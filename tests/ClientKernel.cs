@@ -54,6 +54,13 @@ namespace Datev.Tests
             connection.Connect("127.0.0.1", "user", "secret");
         }
 
+        /// <summary>The next item, or a TimeoutException after 5 s.</summary>
+        public static T Next<T>(BlockingCollection<T> items)
+        {
+            if (items.TryTake(out T item, 5000)) return item;
+            throw new TimeoutException("Nothing arrived.");
+        }
+
         private static long Millis(DateTime time)
         {
             return (long)(time.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds;

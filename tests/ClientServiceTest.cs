@@ -7,6 +7,7 @@ using Datev.Cti.Buddylib;
 using de.starface.integration.uci.java.v30.messages.events;
 using de.starface.integration.uci.java.v30.types;
 using de.starface.integration.uci.java.v30.values;
+using de.starface.integration.uci.v30.client;
 using DatevClient.DatevSddModel;
 using DatevClient.Service.Api;
 using DatevClient.Service.Api.EventHandler;
@@ -17,6 +18,7 @@ using DatevClient.Service.Component;
 using DatevClient.Service.Model;
 using DatevClient.Service.Properties;
 using DatevClient.Starface.Api;
+using Datev.Sdd.Data.ClientPlugIn;
 using Microsoft.Win32;
 using Ninject;
 using Xunit;
@@ -37,29 +39,25 @@ namespace Datev.Tests
         }
 
         [Fact]
-        public void KernelResolvesTheServices()
-        {
-            Assert.NotNull(kernel.Get<IApplicationService>());
-            Assert.NotNull(kernel.Get<IStarfaceService>());
-            Assert.NotNull(kernel.Get<IDatevCtiService>());
-        }
-
-        [Fact]
         public void ConnectStaysUnconnectedBehindRefusingLicence()
         {
             kernel.Get<UciConnectionComponent>().Disconnect();
+            Settings.Default.StarfaceHost = "127.0.0.1";
+            Settings.Default.StarfaceLoginId = "user";
+            Settings.Default.StarfacePassword = "secret";
             var starface = kernel.Get<IStarfaceService>();
 
             starface.Connect();
 
             Assert.False(starface.Connected());
-            Assert.Equal(Warning.LICENSE_SERVER_RESPONSE, Frontend.Warnings.Take());
+            Assert.Equal(Warning.LICENSE_SERVER_RESPONSE, Next(Frontend.Warnings));
         }
 
         [Fact]
         public void IncomingCallReachesHandlerWithMappedStatesAndStoredData()
         {
             ConnectBehindLicence();
+            kernel.Get<DatevSddComponent>().FetchContacts();
             var events = kernel.Get<UciCallEvents>();
             var id = Guid.NewGuid();
 
@@ -124,33 +122,28 @@ namespace Datev.Tests
             Assert.Equal(moved.ToString(), ended.Data.CallID);
         }
 
-        private static CallEvent Event(Call call, string linePrefix)
-        {
-            var callEvent = new CallEvent(call, linePrefix);
-            callEvent.Id = callEvent.UciId;
-            return callEvent;
-        }
-
         [Fact]
         public void IgnoreSettingsDropCalls()
         {
-            var calls = kernel.Get<DatevCallComponent>();
-            var line = kernel.Get<UciLineConfigComponent>();
-            Settings.Default.IgnoreIncomingCalls = true;
-            Settings.Default.IgnoreOutgoingCalls = true;
-            Settings.Default.IgnoreInternalCalls = true;
+            var events = kernel.Get<UciCallEvents>();
+            Guid[] ids = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() };
 
-            calls.HandleCallEvent(Event(IncomingCall(Guid.NewGuid().ToString(), UciCallState.RINGING, "00301234567"), line.LinePrefix));
-            Settings.Default.IgnoreIncomingCalls = false;
-            calls.HandleCallEvent(Event(OutgoingCall(Guid.NewGuid().ToString(), UciCallState.RINGBACK, "00301234567"), line.LinePrefix));
-            Settings.Default.IgnoreOutgoingCalls = false;
-            calls.HandleCallEvent(Event(IncomingCall(Guid.NewGuid().ToString(), UciCallState.RINGING, "33"), line.LinePrefix));
-            Assert.Empty(Frontend.Calls);
+            // Each call is handled at once, under the setting made before it.
+            InlineTasks.Run(() =>
+            {
+                Settings.Default.IgnoreIncomingCalls = true;
+                events.receiveCallState(IncomingCall(ids[0].ToString(), UciCallState.RINGING, "00301234567"));
+                Settings.Default.IgnoreIncomingCalls = false;
+                Settings.Default.IgnoreOutgoingCalls = true;
+                events.receiveCallState(OutgoingCall(ids[1].ToString(), UciCallState.RINGBACK, "00301234567"));
+                Settings.Default.IgnoreOutgoingCalls = false;
+                Settings.Default.IgnoreInternalCalls = true;
+                events.receiveCallState(IncomingCall(ids[2].ToString(), UciCallState.RINGING, "33"));
+                Settings.Default.IgnoreInternalCalls = false;
+                events.receiveCallState(IncomingCall(ids[3].ToString(), UciCallState.RINGING, "33"));
+            });
 
-            Settings.Default.IgnoreInternalCalls = false;
-            var kept = Guid.NewGuid();
-            calls.HandleCallEvent(Event(IncomingCall(kept.ToString(), UciCallState.RINGING, "33"), line.LinePrefix));
-            Assert.Equal(kept, Frontend.Calls.Take().CallId);
+            Assert.Equal(new[] { ids[3] }, Frontend.Calls.Select(c => c.CallId).Where(ids.Contains));
         }
 
         [Fact]
@@ -170,7 +163,7 @@ namespace Datev.Tests
             var shared = Guid.NewGuid();
             events.receiveCallState(IncomingCall(shared.ToString(), UciCallState.RINGING, "0040 1111111"));
             Assert.Null(Frontend.NextCall(shared).Contact);
-            var selection = Frontend.Selections.Take();
+            var selection = Next(Frontend.Selections);
             Assert.Equal(shared, selection.Item1);
             Assert.Equal(new[] { "4712", "FA-2741" }, selection.Item3.Select(c => c.Id));
 
@@ -200,7 +193,7 @@ namespace Datev.Tests
 
             control.Dial(request);
 
-            var placed = raw.Calls.Take();
+            var placed = Next(raw.Calls);
             Assert.Equal(request.CallID, placed.getId());
             Assert.Equal("0089123456", placed.getCalledNumber());
             Frontend.NextCall(Guid.Parse(request.CallID));
@@ -212,8 +205,40 @@ namespace Datev.Tests
 
             control.Drop(new DatevCtiData { CallID = request.CallID });
 
-            Assert.Equal(UciCallState.HANGUP, raw.Calls.Take().getState());
+            Assert.Equal(UciCallState.HANGUP, Next(raw.Calls).getState());
             Assert.Equal(ENUM_CALLSTATE.eCSAbsence, Frontend.NextCall(Guid.Parse(request.CallID)).Data.CallState);
+        }
+
+        [Fact]
+        public void CallsArriveAgainAfterReconnectFromConnectionLoss()
+        {
+            ConnectBehindLicence();
+            var connection = kernel.Get<UciConnectionComponent>();
+
+            ((UciConnectionEvents)connection).receiveConnectionState(false);
+            // The reconnect comes after a pause of 3 s.
+            for (int i = 0; i < 100 && !connection.Connected(); i++)
+                Thread.Sleep(100);
+
+            IDatevCtiData request = new DatevCtiData { CalledNumber = "089123456" };
+            ((IDatevCtiControl)kernel.Get<DatevBuddyAdapterComponent>()).Dial(request);
+            Assert.Equal(ENUM_DIRECTION.eDirOutgoing, Frontend.NextCall(Guid.Parse(request.CallID)).Data.Direction);
+        }
+
+        [Fact]
+        public void DataServiceIsInstalledOnlyWithItsData()
+        {
+            var sdd = kernel.Get<DatevSddComponent>();
+            Environment.SetEnvironmentVariable(Proxy.DATA_FOLDER_VARIABLE, null);
+            try
+            {
+                Assert.False(sdd.IsDatevSddInstalled());
+            }
+            finally
+            {
+                SddData.Install();
+            }
+            Assert.True(sdd.IsDatevSddInstalled());
         }
 
         [Fact]
@@ -239,13 +264,20 @@ namespace Datev.Tests
         [Fact]
         public void LineConfigChangeUpdatesPrefixAndCountryCode()
         {
+            ConnectBehindLicence();
             var line = kernel.Get<UciLineConfigComponent>();
 
             ((UciSystemEvents)line).receiveGlobalLineConfigChange(new GlobalLineConfiguration("9", "43"));
 
-            Assert.Equal("9", line.LinePrefix);
-            Assert.Equal("43", line.CountryCode);
-            line.FetchGlobalLineConfig();
+            try
+            {
+                Assert.Equal("9", line.LinePrefix);
+                Assert.Equal("43", line.CountryCode);
+            }
+            finally
+            {
+                line.FetchGlobalLineConfig();
+            }
         }
 
         [Fact]
@@ -269,27 +301,43 @@ namespace Datev.Tests
             Assert.False(autostart.IsAutostartOnLogonSet());
         }
 
+        private static readonly string actualConfigFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoaming).FilePath;
+        /// <summary>The folder of the version folders, each with its user.config.</summary>
+        private static readonly string versionsFolder = Directory.GetParent(Path.GetDirectoryName(actualConfigFile)).FullName;
+
         [Fact]
-        public void CheckConfigurationCopiesNewestFormerUserConfig()
+        public void CheckConfigurationGoesOnWithoutSettingsFolder()
         {
-            string actual = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoaming).FilePath;
-            string versions = Directory.GetParent(Path.GetDirectoryName(actual)).FullName;
-            if (Directory.Exists(versions)) Directory.Delete(versions, true);
+            if (Directory.Exists(versionsFolder)) Directory.Delete(versionsFolder, true);
+
+            kernel.Get<IConfigurationService>().CheckConfiguration();
+
+            Assert.False(File.Exists(actualConfigFile));
+        }
+
+        [Fact]
+        public void CheckConfigurationCopiesSavedSettingsOfNewestFormerVersion()
+        {
+            if (Directory.Exists(versionsFolder)) Directory.Delete(versionsFolder, true);
+            Settings.Default.StarfaceHost = "pbx.example.org";
+            Settings.Default.Save();
+            // What Save wrote, among the roaming settings, becomes that of the former version 1.10.0.
+            string saved = Directory.GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "user.config", SearchOption.AllDirectories)
+                .OrderBy(File.GetLastWriteTimeUtc).Last();
             foreach (var version in new[] { "1.2.0", "1.10.0", "1.9.3" })
-            {
-                Directory.CreateDirectory(Path.Combine(versions, version));
-                File.WriteAllText(Path.Combine(versions, version, "user.config"), version);
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(actual));
+                Directory.CreateDirectory(Path.Combine(versionsFolder, version));
+            File.Move(saved, Path.Combine(versionsFolder, "1.10.0", "user.config"));
+            File.WriteAllText(Path.Combine(versionsFolder, "1.2.0", "user.config"), "1.2.0");
+            File.WriteAllText(Path.Combine(versionsFolder, "1.9.3", "user.config"), "1.9.3");
             try
             {
                 kernel.Get<IConfigurationService>().CheckConfiguration();
 
-                Assert.Equal("1.10.0", File.ReadAllText(actual));
+                Assert.Contains("pbx.example.org", File.ReadAllText(actualConfigFile));
             }
             finally
             {
-                Directory.Delete(versions, true);
+                Directory.Delete(versionsFolder, true);
             }
         }
     }

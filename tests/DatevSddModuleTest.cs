@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using DatevClient.DatevSdd;
 using DatevClient.DatevSddModel;
-using Datev.Sdd.Data.ClientPlugIn;
 using Xunit;
 
 namespace Datev.Tests
@@ -48,20 +47,6 @@ namespace Datev.Tests
             Assert.Equal("Finanzamt Hamburg", institution.Name);
             Assert.Equal(DataSource.DATEV_Institutions, institution.DataSource);
             Assert.Equal(new[] { "0049401111111", "00492215550000" }, institution.Phonenumbers);
-        }
-
-        [Fact]
-        public void FailsWithoutDataService()
-        {
-            Environment.SetEnvironmentVariable(Proxy.DATA_FOLDER_VARIABLE, null);
-            try
-            {
-                Assert.ThrowsAny<Exception>(() => module.Test());
-            }
-            finally
-            {
-                SddData.Install();
-            }
         }
     }
 

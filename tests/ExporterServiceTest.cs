@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using DatevContactExporter.Commons;
 using DatevContactExporter.Commons.Api;
 using DatevContactExporter.Commons.Api.Model;
@@ -70,13 +69,6 @@ namespace Datev.Tests
             return eventLog.Entries.Cast<EventLogEntry>().Skip(firstEntry).Select(e => e.Message).ToArray();
         }
 
-        private string[] WaitForEntries(int count)
-        {
-            for (int i = 0; i < 300 && NewEntries().Length < count; i++)
-                Thread.Sleep(100);
-            return NewEntries();
-        }
-
         [Fact]
         public void StartExportsBothPhonebooks()
         {
@@ -87,9 +79,10 @@ namespace Datev.Tests
             var application = kernel.Get<IApplicationService>();
 
             Assert.Equal("DatevContactExporterService", kernel.Get<System.ServiceProcess.ServiceBase>().ServiceName);
-            application.OnStart();
-            var entries = WaitForEntries(7);
+            // The first export, which OnStart hands to a task of its own, is done when it returns.
+            InlineTasks.Run(application.OnStart);
             application.OnStop();
+            var entries = NewEntries();
 
             Assert.Contains("Export successful! Inserted 1, updated 1, deleted 1 and validated 0 phonenumbers of addressees.", entries);
             Assert.Contains("Export successful! Inserted 1, updated 0, deleted 0 and validated 1 phonenumbers of institutions.", entries);

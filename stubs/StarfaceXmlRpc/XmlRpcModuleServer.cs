@@ -48,7 +48,8 @@ namespace StarfaceXmlRpc
             this.login = login;
             this.password = password;
             byte[] rawCertificate;
-            certificate = CreateCertificate(out rawCertificate);
+            do certificate = CreateCertificate(out rawCertificate);
+            while (!HasUsableKey(certificate));
             string trustFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
             Directory.CreateDirectory(trustFolder);
             trustFile = Path.Combine(trustFolder, TRUST_FILE_NAME);
@@ -91,6 +92,22 @@ namespace StarfaceXmlRpc
             pkcs12.AddCertificate(new Mono.Security.X509.X509Certificate(raw));
             pkcs12.AddPkcs8ShroudedKeyBag(rsa);
             return new X509Certificate2(pkcs12.GetBytes(), "stand-in");
+        }
+
+        /// <summary>
+        /// Mono now and then reads a made certificate back with a private key that it cannot use,
+        /// and every handshake with it fails; such a certificate is made anew.
+        /// </summary>
+        private static bool HasUsableKey(X509Certificate2 certificate)
+        {
+            try
+            {
+                return certificate.PrivateKey != null;
+            }
+            catch (NullReferenceException)
+            {
+                return false;
+            }
         }
 
         private void AcceptLoop()

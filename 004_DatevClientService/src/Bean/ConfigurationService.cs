@@ -30,8 +30,9 @@ namespace DatevClient.Service.Bean
 
             String actualDirectory = Path.GetDirectoryName(actualConfigFile);
             // Every sibling of the current version directory is treated as a candidate former
-            // version.
-            string[] parentsSubdirectories = Directory.GetDirectories(Directory.GetParent(actualDirectory).ToString());
+            // version; on a profile's first start there is no such directory and no former version.
+            String versionsDirectory = Directory.GetParent(actualDirectory).ToString();
+            string[] parentsSubdirectories = Directory.Exists(versionsDirectory) ? Directory.GetDirectories(versionsDirectory) : new string[0];
 
             String newestFormerConfigFile = null;
             String newestFormerVersion = null;
@@ -59,6 +60,8 @@ namespace DatevClient.Service.Bean
             }
 
             log.Info($"Found former configuration file {newestFormerConfigFile}.");
+            // The current version's directory is made only when its settings are first saved.
+            Directory.CreateDirectory(actualDirectory);
             File.Copy(newestFormerConfigFile, actualConfigFile);
             // Reloads so the copied values take effect in this run.
             Settings.Default.Reload();

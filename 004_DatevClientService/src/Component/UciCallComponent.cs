@@ -399,9 +399,11 @@ namespace DatevClient.Service.Component
                     return true;
                 }
 
+                // After an id change the register holds the call under its new UCI id, found by the
+                // Id that stays the same.
                 foreach (CallEvent lastEvent in callEvents.Values)
                 {
-                    if (lastEvent.UciId.Equals(uciId))
+                    if (lastEvent.Id.Equals(uciId))
                     {
                         uciCallRequests.hangupCall(lastEvent.UciId.ToString());
                         return true;

@@ -124,6 +124,10 @@ namespace DatevClient.Service.Component
                 if (!Connected()) return;
                 log.Info("Disconnect from STARFACE...");
                 HandleDisconnect();
+                // A reconnect after a loss subscribes what was subscribed before; after a
+                // disconnect by the user every Subscribe call must be repeated before the next
+                // connect, or no events will be received.
+                subscribers.Clear();
             }
         }
 
@@ -137,6 +141,7 @@ namespace DatevClient.Service.Component
                 if (!Connected()) return;
                 log.Info("Disconnect from STARFACE...");
                 HandleDisconnect(false);
+                subscribers.Clear();
             }
         }
 
@@ -272,10 +277,6 @@ namespace DatevClient.Service.Component
             {
                 uciProxy.unsubscibeEvents(kernel.Get(type), type);
             }
-
-            // Clearing subscribers means every Subscribe call must be repeated before the next
-            // connect, or no events will be received.
-            subscribers.Clear();
         }
     }
 }

@@ -29,8 +29,10 @@ namespace DatevClient.Frontend
 			var kernel = Ninjector.GetKernel();
 			kernel.Load(new FrontendModule(this));
 			kernel.Get<IConfigurationService>().CheckConfiguration();
+			// Resolved here: its handlers build the windows, which WPF makes only on the UI thread.
+			var applicationService = kernel.Get<IApplicationService>();
 			// Startup sleeps for the splash time, so it must not block the UI thread.
-			Task.Run(() => kernel.Get<IApplicationService>().Startup());
+			Task.Run(() => applicationService.Startup());
 		}
 
 		private void OnExit(object sender, ExitEventArgs e)
