@@ -202,11 +202,19 @@ namespace Datev.Tests
             Assert.Equal(ENUM_DIRECTION.eDirOutgoing, stored.Direction);
             Assert.Equal("4711", stored.AdressatenId);
             Assert.Equal("Anna M.", stored.Adressatenname);
+            Assert.Equal("Anna Muster", kernel.Get<DatevSddComponent>().GetContactsForPhonenumber("089123456")[0].Name);
 
             control.Drop(new DatevCtiData { CallID = request.CallID });
 
             Assert.Equal(UciCallState.HANGUP, Next(raw.Calls).getState());
             Assert.Equal(ENUM_CALLSTATE.eCSAbsence, Frontend.NextCall(Guid.Parse(request.CallID)).Data.CallState);
+
+            // DATEV may send the addressee id without a name.
+            IDatevCtiData unnamed = new DatevCtiData { CalledNumber = "089123456", AdressatenId = "4711", Adressatenname = null };
+            control.Dial(unnamed);
+            stored = new DatevCtiData { CallID = unnamed.CallID };
+            ((IDatevCtiHistory)control).GetCallData(stored);
+            Assert.Equal("4711", stored.AdressatenId);
         }
 
         [Fact]
@@ -253,12 +261,25 @@ namespace Datev.Tests
         {
             ConnectBehindLicence();
             var id = Guid.NewGuid();
-            kernel.Get<UciCallEvents>().receiveCallState(IncomingCall(id.ToString(), UciCallState.RINGING, "00301234569"));
+            var redirected = Guid.NewGuid();
+            var events = kernel.Get<UciCallEvents>();
+            events.receiveCallState(IncomingCall(id.ToString(), UciCallState.RINGING, "00301234569"));
             Frontend.NextCall(id);
+            events.receiveCallState(IncomingCall(redirected.ToString(), UciCallState.RINGING, "00301234560", "21", 5));
+            Frontend.NextCall(redirected);
+            events.receiveCallState(IncomingCall(redirected.ToString(), UciCallState.RINGING, "00301234560", "22"));
+            Assert.Equal(CallState.REDIRECTED, Frontend.NextCall(redirected).State);
 
             kernel.Get<UciUserStateEvents>().userStateChanged(new UserState(TelephonyState.AVAILABLE));
 
-            Assert.Equal(CallState.UNANSWERED, Frontend.NextCall(id).State);
+            var closed = new System.Collections.Generic.Dictionary<Guid, CallState>();
+            while (closed.Count < 2)
+            {
+                var call = Next(Frontend.Calls);
+                if (call.CallId == id || call.CallId == redirected) closed[call.CallId] = call.State;
+            }
+            Assert.Equal(CallState.UNANSWERED, closed[id]);
+            Assert.Equal(CallState.UNANSWERED, closed[redirected]);
         }
 
         [Fact]

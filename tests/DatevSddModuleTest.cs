@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using DatevClient.DatevSdd;
 using DatevClient.DatevSddModel;
@@ -18,14 +20,27 @@ namespace Datev.Tests
         [Fact]
         public void ReadsAddresseesWithNormalisedNumbersAndSingleAddressAndEmail()
         {
-            var addressees = module.QueryAddressees("");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            List<Addressee> addressees;
+            try
+            {
+                addressees = module.QueryAddressees("");
+                // A foreign nation is kept, the domestic one is not.
+                Assert.Null(module.QueryInstitutions("")[0].Address.Nation);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(new[] { "4711", "4712" }, addressees.Select(a => a.Id));
             var anna = addressees[0];
             Assert.Equal("Anna Muster", anna.Name);
             Assert.Equal("Person", anna.Type);
             Assert.Equal(new[] { "004989123456" }, anna.Phonenumbers);
-            Assert.Equal("München", anna.Address.City);
+            Assert.Equal("Wien", anna.Address.City);
+            Assert.Equal(new RegionInfo("AT").DisplayName.ToUpper(), anna.Address.Nation);
             Assert.False(anna.MultipleAddresses);
             Assert.Equal("anna@example.org", anna.Email);
             Assert.False(anna.MultipleEmails);
@@ -47,6 +62,26 @@ namespace Datev.Tests
             Assert.Equal("Finanzamt Hamburg", institution.Name);
             Assert.Equal(DataSource.DATEV_Institutions, institution.DataSource);
             Assert.Equal(new[] { "0049401111111", "00492215550000" }, institution.Phonenumbers);
+        }
+    }
+
+    public class ContactTest
+    {
+        [Fact]
+        public void ContactsAreEqualByIdNotByHashCode()
+        {
+            // Two ids whose hash codes collide.
+            var ids = new Dictionary<int, string>();
+            string id = null, other = null;
+            for (int i = 0; other == null && i < 1000000; i++)
+            {
+                id = "A" + i;
+                ids.TryGetValue(id.GetHashCode(), out other);
+                ids[id.GetHashCode()] = id;
+            }
+
+            Assert.NotEqual(new Addressee(id, "", null), new Addressee(other, "", null));
+            Assert.Equal(new Addressee(id, "", null), new Addressee(id, "Other name", null));
         }
     }
 

@@ -246,14 +246,13 @@ namespace DatevClient.DatevSdd
                 a.City = (string)addr.Element(nameSpace + "Ort");
                 try
                 {
-                    // Nation is lower-cased and read as a culture name. It is kept only when it
-                    // differs from the current UI language. For example, "DE" on a German system
-                    // gives "de" == "de", so domestic addresses carry no nation. Other nations get
-                    // the upper-cased region display name.
-                    CultureInfo ciByNation = new CultureInfo(((string)addr.Element(nameSpace + "Nation")).ToLower());
-                    if (!ciByNation.Name.Equals(CultureInfo.CurrentCulture.TwoLetterISOLanguageName.ToLower()))
+                    // Nation is read as a region code. It is kept only when it differs from the
+                    // current UI language. For example, "DE" on a German system gives "de" ==
+                    // "de", so domestic addresses carry no nation. Other nations, such as "AT",
+                    // get the upper-cased region display name.
+                    RegionInfo riFromCulture = new RegionInfo((string)addr.Element(nameSpace + "Nation"));
+                    if (!riFromCulture.TwoLetterISORegionName.ToLower().Equals(CultureInfo.CurrentCulture.TwoLetterISOLanguageName.ToLower()))
                     {
-                        RegionInfo riFromCulture = new RegionInfo(ciByNation.Name);
                         a.Nation = riFromCulture.DisplayName.ToUpper();
                     }
                 }

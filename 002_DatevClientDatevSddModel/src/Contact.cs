@@ -33,15 +33,14 @@ namespace DatevClient.DatevSddModel {
 		}
 
 		/// <summary>
-		/// Equal only for the same runtime type and an equal sum of the DataSource and Id hash
-		/// codes.
+		/// Equal only for the same runtime type, DataSource and Id.
 		/// </summary>
 		public override bool Equals(object obj) {
 			if (obj == null || this.GetType() != obj.GetType()) {
 				return false;
 			}
 
-			return this.GetHashCode() == obj.GetHashCode();
+			return DataSource.Equals(((DatevContact)obj).DataSource) && Id.Equals(((DatevContact)obj).Id);
 		}
 
 		public override int GetHashCode() {

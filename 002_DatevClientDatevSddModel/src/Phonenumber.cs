@@ -33,7 +33,7 @@ namespace DatevClient.DatevSddModel {
 			}
 
 			// '0' (the anonymous number) is a valid phone number
-			if (string.IsNullOrEmpty(number) || number.Equals("0")) {
+			if (string.IsNullOrEmpty(telno) || telno.Equals("0")) {
 				return "0";
 			}
 

@@ -20,7 +20,7 @@ namespace DatevClient.Service.Bean
         {
             try
             {
-                RegistryKey registry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY, true);
+                using RegistryKey registry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY, true);
                 Assembly assembly = Assembly.GetEntryAssembly();
                 // The value name is the assembly name and the data its full path, so a moved
                 // executable needs the entry set again.
@@ -35,7 +35,7 @@ namespace DatevClient.Service.Bean
         {
             try
             {
-                RegistryKey registry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY, true);
+                using RegistryKey registry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY, true);
                 Assembly assembly = Assembly.GetEntryAssembly();
                 // Throws if the value is absent, which the catch turns into a no-op.
                 registry.DeleteValue(assembly.GetName().Name);
@@ -49,7 +49,7 @@ namespace DatevClient.Service.Bean
         {
             try
             {
-                RegistryKey registry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY, true);
+                using RegistryKey registry = Registry.CurrentUser.OpenSubKey(REGISTRY_KEY, true);
                 Assembly assembly = Assembly.GetEntryAssembly();
 
                 return registry.GetValueNames().Contains(assembly.GetName().Name);

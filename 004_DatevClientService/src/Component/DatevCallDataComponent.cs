@@ -331,11 +331,11 @@ namespace DatevClient.Service.Component
                             }
                             foundContact.MultipleEmails = addressee.MultipleEmails;
 
-                            // Renames the looked-up result to the name DATEV sent. This changes
-                            // the object returned by the contact lookup, not foundContact.
-                            if (!"".Equals(callData.Adressatenname) && !callData.Adressatenname.Equals(addressee.Name))
+                            // Renames the copy to the name DATEV sent; the object returned by the
+                            // contact lookup keeps its name.
+                            if (!string.IsNullOrEmpty(callData.Adressatenname) && !callData.Adressatenname.Equals(addressee.Name))
                             {
-                                addressee.Name = callData.Adressatenname;
+                                foundContact.Name = callData.Adressatenname;
                             }
 
                             log.Info($"Identified contact as {addressee}.");

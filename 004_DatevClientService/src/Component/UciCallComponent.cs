@@ -256,8 +256,8 @@ namespace DatevClient.Service.Component
         }
 
         /// <summary>
-        /// Called when the user is idle again: every open call is closed locally, ringing ones as
-        /// UNANSWERED and active ones as HANGUP, and an event is raised for each.
+        /// Called when the user is idle again: every open call is closed locally, ringing and
+        /// redirected ones as UNANSWERED and active ones as HANGUP, and an event is raised for each.
         /// </summary>
         public void HandleTelephonyState(TelephonyState telephonyState)
         {
@@ -270,6 +270,7 @@ namespace DatevClient.Service.Component
                     {
                         case CallState.RINGING:
                         case CallState.RINGBACK:
+                        case CallState.REDIRECTED:
                             lastEvent.State = CallState.UNANSWERED;
                             break;
                         case CallState.CONNECTED:
@@ -392,25 +393,34 @@ namespace DatevClient.Service.Component
             {
                 Guid uciId = Guid.Parse(callId); // parse callId to uci is and check
                 UciCallRequests uciCallRequests = (UciCallRequests)starfaceRemote.GetUciProxy().getRequests(typeof(UciCallRequests));
+                string hangupId = null;
 
-                if (callEvents.ContainsKey(uciId))
+                // The register is read under lockObj; the request to the phone system is made
+                // after it is released.
+                lock (lockObj)
                 {
-                    uciCallRequests.hangupCall(callId);
-                    return true;
-                }
-
-                // After an id change the register holds the call under its new UCI id, found by the
-                // Id that stays the same.
-                foreach (CallEvent lastEvent in callEvents.Values)
-                {
-                    if (lastEvent.Id.Equals(uciId))
+                    if (callEvents.ContainsKey(uciId))
                     {
-                        uciCallRequests.hangupCall(lastEvent.UciId.ToString());
-                        return true;
+                        hangupId = callId;
+                    }
+                    else
+                    {
+                        // After an id change the register holds the call under its new UCI id,
+                        // found by the Id that stays the same.
+                        foreach (CallEvent lastEvent in callEvents.Values)
+                        {
+                            if (lastEvent.Id.Equals(uciId))
+                            {
+                                hangupId = lastEvent.UciId.ToString();
+                                break;
+                            }
+                        }
                     }
                 }
 
-                return false;
+                if (hangupId == null) return false;
+                uciCallRequests.hangupCall(hangupId);
+                return true;
             }
             catch (Exception)
             {

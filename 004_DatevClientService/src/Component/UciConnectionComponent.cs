@@ -176,6 +176,9 @@ namespace DatevClient.Service.Component
                 {
                     uciProxy = remote.Connect(host, login, passwd);
                     HandleConnect();
+                    // HandleConnect clears reconnectSince only once it has subscribed and fetched
+                    // the line config; a failure there is retried like a failed connect.
+                    if (reconnectSince.HasValue) throw new UciException("Could not subscribe to UCI events.");
                 }
                 catch (UciException)
                 {
@@ -208,12 +211,12 @@ namespace DatevClient.Service.Component
         {
             try
             {
-                // reset flag
-                reconnectSince = null;
                 // receive uci events
                 SubscribeEventHandlers();
                 // fetch line config
                 uciLineConfigComponent.FetchGlobalLineConfig();
+                // reset flag
+                reconnectSince = null;
                 // notify statusEventHandler
                 new Task(() => { statusEventHandler.HandleConnect(); }).Start();
 

@@ -99,10 +99,13 @@ namespace DatevClient.Service.Model
             if (obj == null || GetType() != obj.GetType())
                 return false;
 
-            // Equality is decided by hash code alone, so two records with different fields but the
-            // same hash compare equal. Any field added to the class must also go into GetHashCode
-            // to count here.
-            return this.GetHashCode() == obj.GetHashCode();
+            // Equality is decided by all eleven fields. Any field added to the class must also go
+            // here and into GetHashCode.
+            DatevCtiData other = (DatevCtiData)obj;
+            return CallID == other.CallID && SyncID == other.SyncID && Direction == other.Direction
+                && Begin == other.Begin && End == other.End && CallState == other.CallState
+                && Adressatenname == other.Adressatenname && AdressatenId == other.AdressatenId
+                && DataSource == other.DataSource && CalledNumber == other.CalledNumber && Note == other.Note;
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace DatevContactExporterGui.Service.Bean
 {
     /// <summary>
     /// Controls the Windows service on the local machine by name; every method creates a fresh
-    /// ServiceController, so no status is kept between calls.
+    /// ServiceController and disposes it, so no status is kept between calls.
     /// </summary>
     class ServiceControlService : IServiceControlService
     {
@@ -31,7 +31,7 @@ namespace DatevContactExporterGui.Service.Bean
         {
             try
             {
-                var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
 
                 // Querying Status throws an exception, if the service is not installed.
                 var status = runTimeService.Status;
@@ -49,7 +49,7 @@ namespace DatevContactExporterGui.Service.Bean
         {
             try
             {
-                var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
 
                 // Every state except Running, including StartPending, counts as not running; a
                 // missing service also gives false.
@@ -85,7 +85,7 @@ namespace DatevContactExporterGui.Service.Bean
             try
             {
                 // First create a ServiceController for the service on this machine.
-                var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
                 // Assert the permission to control the service.
                 var p = new ServiceControllerPermission(ServiceControllerPermissionAccess.Control, Environment.MachineName, SERVICE_NAME);
                 p.Assert();
@@ -112,7 +112,7 @@ namespace DatevContactExporterGui.Service.Bean
             {
                 log.Info("Starting service.");
 
-                var serviceController = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var serviceController = new ServiceController(SERVICE_NAME, Environment.MachineName);
 
                 switch (serviceController.Status)
                 {
@@ -170,7 +170,7 @@ namespace DatevContactExporterGui.Service.Bean
             {
                 log.Info("Stopping service.");
                 
-                var serviceController = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var serviceController = new ServiceController(SERVICE_NAME, Environment.MachineName);
 
                 switch (serviceController.Status)
                 {

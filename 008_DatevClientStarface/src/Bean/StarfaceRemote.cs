@@ -43,10 +43,11 @@ namespace DatevClient.Starface.Bean
                 log.Info($"Connecting as {clientIdentifier}");
                 var dnp = UciProxyFactory.createWithTransportFactory(
                     new XmppUcpTransportFactory(clientIdentifier, host, XMPP_PORT, true));
-                // The field is assigned before connect() runs, so if connect() throws, it still
-                // holds the unconnected proxy.
-                uciProxy = dnp.createUciProxy(loginId, passwd);
-                uciProxy.connect();
+                // The field is assigned only after connect() succeeds, so a failed connect leaves
+                // no unconnected proxy behind.
+                var connectingProxy = dnp.createUciProxy(loginId, passwd);
+                connectingProxy.connect();
+                uciProxy = connectingProxy;
                 log.Info($"Connected as {clientIdentifier}");
 
                 return uciProxy;
@@ -87,13 +88,12 @@ namespace DatevClient.Starface.Bean
 
         private void DiconnectImpl()
         {
-            // Only a proxy reporting itself connected is disconnected and cleared; any other proxy
-            // stays in the field.
+            // Only a proxy reporting itself connected is disconnected; any proxy is cleared.
             if (uciProxy != null && uciProxy.getConnectionState()) 
             {
                 uciProxy.disconnect();
-                uciProxy = null;
             }
+            uciProxy = null;
         }
     }
 }

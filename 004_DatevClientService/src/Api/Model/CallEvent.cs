@@ -163,9 +163,11 @@ namespace DatevClient.Service.Api.Model
             {
                 return false;
             }
-            // Equality is by hash over Id, State, IsStateOutgoing and both numbers, so names and
-            // times do not affect it.
-            return GetHashCode() == obj.GetHashCode();
+            // Equality is by Id, State, IsStateOutgoing and both numbers, so names and times do
+            // not affect it.
+            CallEvent other = (CallEvent)obj;
+            return Id == other.Id && State == other.State && IsStateOutgoing == other.IsStateOutgoing
+                && CallerNumber == other.CallerNumber && CalledNumber == other.CalledNumber;
         }
 
         public override int GetHashCode()

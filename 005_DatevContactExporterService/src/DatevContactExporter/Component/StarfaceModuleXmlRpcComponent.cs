@@ -75,7 +75,7 @@ namespace DatevContactExporter.Component
                     case "int":
                         return int.Parse(nodeChild.InnerText);
                     case "double":
-                        return double.Parse(nodeChild.InnerText);
+                        return double.Parse(nodeChild.InnerText, CultureInfo.InvariantCulture);
                     case "dateTime.iso8601":
                         return DateTime.Parse(nodeChild.InnerText, null, DateTimeStyles.RoundtripKind);
                     case "array":
@@ -153,7 +153,7 @@ namespace DatevContactExporter.Component
             }
             else if (obj is double)
             {
-                valueNode.AppendChild(doc.CreateElement("double")).InnerText = ((double)obj).ToString();
+                valueNode.AppendChild(doc.CreateElement("double")).InnerText = ((double)obj).ToString(CultureInfo.InvariantCulture);
             }
             else if (obj is DateTime)
             {
@@ -162,7 +162,7 @@ namespace DatevContactExporter.Component
             }
             else if (obj is IList)
             {
-                IList<object> list = (IList<object>)obj;
+                IList list = (IList)obj;
                 XmlNode arrayDataNode = valueNode.AppendChild(doc.CreateElement("array")).AppendChild(doc.CreateElement("data"));
 
                 foreach (object e in list)
@@ -172,7 +172,7 @@ namespace DatevContactExporter.Component
             }
             else if (obj is IDictionary)
             {
-                IDictionary<string, object> map = (IDictionary<string, object>)obj;
+                IDictionary map = (IDictionary)obj;
                 XmlNode structNode = valueNode.AppendChild(doc.CreateElement("struct"));
 
                 foreach (string key in map.Keys)
@@ -222,7 +222,7 @@ namespace DatevContactExporter.Component
 
             ServicePointManager.SecurityProtocol = (SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12);
 
-            ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) =>
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) =>
             {
                 switch (sslPolicyErrors)
                 {

@@ -1,5 +1,6 @@
 using Ninject;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace DatevContactExporterService.Component {
@@ -13,23 +14,26 @@ namespace DatevContactExporterService.Component {
 
         private readonly Object lockObj = new Object();
         private Task task = null;
+        private CancellationTokenSource cancellation = null;
 
         [Inject]
         public SyncComponent syncComponent { private get; set; }
 
         public void Start() {
-            StartTimer();
+            lock (lockObj) {
+                cancellation = new CancellationTokenSource();
+                StartTimer(cancellation.Token);
+            }
         }
 
         /// <summary>
-        /// Disposing a task that has not completed throws InvalidOperationException, which is
-        /// swallowed, so a pending delay is not cancelled and the chain goes on.
+        /// Cancels the pending delay, so its run and every later one of this chain never come.
         /// </summary>
         public void Stop() {
             lock (lockObj) {
                 try {
                     if (task != null) {
-                        task.Dispose();
+                        cancellation.Cancel();
                         task = null;
                     }
                 }
@@ -38,14 +42,14 @@ namespace DatevContactExporterService.Component {
             }
         }
 
-        private void StartTimer() {
+        private void StartTimer(CancellationToken token) {
             lock (lockObj) {
                 // Each run schedules the next, so runs never overlap from this timer; institutions
                 // sync only when the minute is 0, i.e. once per hour.
-                task = Task.Delay(GetMillisToWait(INTERVAL_MINUTES)).ContinueWith(t => {
+                task = Task.Delay(GetMillisToWait(INTERVAL_MINUTES), token).ContinueWith(t => {
                     syncComponent.Sync(true, DateTime.Now.Minute == 0);
-                    StartTimer();
-                });
+                    StartTimer(token);
+                }, token);
             }
         }
 

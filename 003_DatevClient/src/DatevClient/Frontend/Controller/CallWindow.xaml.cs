@@ -152,25 +152,24 @@ namespace DatevClient.Frontend.Controller
             this.datevCtiData = datevCtiData;
             this.callState = callState;
             this.contact = contact;
-            lock (baseTimeLock)
+            // Only the base is set under the lock: the timer's label update on the UI thread takes
+            // it too, so waiting for the UI thread while holding it would deadlock.
+            switch (datevCtiData.CallState)
             {
-                switch (datevCtiData.CallState)
-                {
-                    case ENUM_CALLSTATE.eCSOffered:
-                        app.InvokeIfNeeded(() =>
-                        {
-                            DurationDescriptionLabel.Content = DatevClient.Frontend.Resources.i18n.messages.RingDuration;
-                        });
-                        baseTimeTicks = callEvent.LocalStartTime.Ticks;
-                        break;
-                    case ENUM_CALLSTATE.eCSConnected:
-                        app.InvokeIfNeeded(() =>
-                        {
-                            DurationDescriptionLabel.Content = DatevClient.Frontend.Resources.i18n.messages.CallDuration;
-                        });
-                        baseTimeTicks = callEvent.LocalConnectTime.Ticks;
-                        break;
-                }
+                case ENUM_CALLSTATE.eCSOffered:
+                    app.InvokeIfNeeded(() =>
+                    {
+                        DurationDescriptionLabel.Content = DatevClient.Frontend.Resources.i18n.messages.RingDuration;
+                    });
+                    lock (baseTimeLock) baseTimeTicks = callEvent.LocalStartTime.Ticks;
+                    break;
+                case ENUM_CALLSTATE.eCSConnected:
+                    app.InvokeIfNeeded(() =>
+                    {
+                        DurationDescriptionLabel.Content = DatevClient.Frontend.Resources.i18n.messages.CallDuration;
+                    });
+                    lock (baseTimeLock) baseTimeTicks = callEvent.LocalConnectTime.Ticks;
+                    break;
             }
             if (isShown)
             {

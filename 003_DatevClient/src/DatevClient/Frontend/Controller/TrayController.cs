@@ -209,11 +209,14 @@ namespace DatevClient.Frontend.Controller
                     disconnectItem.IsEnabled = false;
                     iconPath = new Uri("pack://application:,,,/Resources/Image/datev_client_disconnected.ico");
                 }
-                // The stream is disposed right after the Icon is built from it.
+                // The stream is disposed right after the Icon is built from it, the replaced Icon
+                // once the new one is shown.
+                Icon replacedIcon = taskbarIcon.Icon;
                 using (Stream iconStream = Application.GetResourceStream(iconPath).Stream)
                 {
                     taskbarIcon.Icon = new Icon(iconStream);
                 }
+                replacedIcon?.Dispose();
             });
         }
 

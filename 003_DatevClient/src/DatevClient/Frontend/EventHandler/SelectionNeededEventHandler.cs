@@ -151,9 +151,7 @@ namespace DatevClient.Frontend.EventHandler
             {
                 app.InvokeIfNeeded(() =>
                 {
-                    // The entry is looked up again at this point; it relies on no other thread
-                    // having removed the call between the two lock sections.
-                    selectionWindows[callId].Item1.Close();
+                    selectionWindow.Close();
                 });
             }
 
