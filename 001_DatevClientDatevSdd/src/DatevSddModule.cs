@@ -237,7 +237,7 @@ namespace DatevClient.DatevSdd
             var addresses = new List<Address>();
             if (startNode == null) return addresses;
             var nameSpace = startNode.Name.Namespace;
-            var addrs = startNode.Elements(nameSpace + "Anschrift").Select(el => el);
+            var addrs = startNode.Elements(nameSpace + "Anschrift");
             foreach (var addr in addrs)
             {
                 Address a = new Address();
@@ -250,10 +250,10 @@ namespace DatevClient.DatevSdd
                     // current UI language. For example, "DE" on a German system gives "de" ==
                     // "de", so domestic addresses carry no nation. Other nations, such as "AT",
                     // get the upper-cased region display name.
-                    RegionInfo riFromCulture = new RegionInfo((string)addr.Element(nameSpace + "Nation"));
-                    if (!riFromCulture.TwoLetterISORegionName.ToLower().Equals(CultureInfo.CurrentCulture.TwoLetterISOLanguageName.ToLower()))
+                    RegionInfo region = new RegionInfo((string)addr.Element(nameSpace + "Nation"));
+                    if (!region.TwoLetterISORegionName.ToLower().Equals(CultureInfo.CurrentCulture.TwoLetterISOLanguageName.ToLower()))
                     {
-                        a.Nation = riFromCulture.DisplayName.ToUpper();
+                        a.Nation = region.DisplayName.ToUpper();
                     }
                 }
                 catch (Exception) {} 
@@ -271,7 +271,7 @@ namespace DatevClient.DatevSdd
             var taxIds = new List<string>();
             if (startNode == null) return taxIds;
             var nameSpace = startNode.Name.Namespace;
-            var refs = startNode.Elements(nameSpace + "Finanzamtsbeziehung").Select(el => el);
+            var refs = startNode.Elements(nameSpace + "Finanzamtsbeziehung");
             foreach (var r in refs)
             {
                 taxIds.Add((string)r.Element(nameSpace + "Steuernummer"));
