@@ -29,7 +29,7 @@ namespace DatevClient.DatevSddModel {
 				// A null number is turned into IllegalPhonenumberException.
 				telno = number.Trim();
 			} catch (NullReferenceException) {
-				throw new IllegalPhonenumberException($"Null is not a valid phone number");
+				throw new IllegalPhonenumberException("Null is not a valid phone number");
 			}
 
 			// '0' (the anonymous number) is a valid phone number
