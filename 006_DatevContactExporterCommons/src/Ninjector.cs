@@ -1,5 +1,4 @@
 using Ninject;
-using static Ninject.ModuleLoadExtensions;
 
 namespace DatevContactExporter.Commons
 {
