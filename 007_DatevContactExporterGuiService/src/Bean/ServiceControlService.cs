@@ -31,10 +31,10 @@ namespace DatevContactExporterGui.Service.Bean
         {
             try
             {
-                using var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var serviceController = new ServiceController(SERVICE_NAME, Environment.MachineName);
 
                 // Querying Status throws an exception, if the service is not installed.
-                var status = runTimeService.Status;
+                var status = serviceController.Status;
 
                 return true;
             }
@@ -49,11 +49,11 @@ namespace DatevContactExporterGui.Service.Bean
         {
             try
             {
-                using var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var serviceController = new ServiceController(SERVICE_NAME, Environment.MachineName);
 
                 // Every state except Running, including StartPending, counts as not running; a
                 // missing service also gives false.
-                return runTimeService.Status == ServiceControllerStatus.Running;
+                return serviceController.Status == ServiceControllerStatus.Running;
             }
             catch (InvalidOperationException)
             {
@@ -85,15 +85,15 @@ namespace DatevContactExporterGui.Service.Bean
             try
             {
                 // First create a ServiceController for the service on this machine.
-                using var runTimeService = new ServiceController(SERVICE_NAME, Environment.MachineName);
+                using var serviceController = new ServiceController(SERVICE_NAME, Environment.MachineName);
                 // Assert the permission to control the service.
                 var p = new ServiceControllerPermission(ServiceControllerPermissionAccess.Control, Environment.MachineName, SERVICE_NAME);
                 p.Assert();
 
-                runTimeService.Refresh();
+                serviceController.Refresh();
                 // The enum value is sent as a custom control code; Windows accepts only codes from
                 // 128 to 255, so ServiceMethod values must stay in that range.
-                runTimeService.ExecuteCommand((int) method);
+                serviceController.ExecuteCommand((int) method);
 
                 return true;
             }
@@ -121,7 +121,7 @@ namespace DatevContactExporterGui.Service.Bean
                     case ServiceControllerStatus.Paused:
                         // Impossible case, since there is no pause state implemented in the service.
                         var message = $"The service is in status {serviceController.Status}. "
-                                    + $"Pausing is not implemented in the service, so this should be impossible.";
+                                    + "Pausing is not implemented in the service, so this should be impossible.";
 
                         log.Error(message);
                         // This exception is not caught below, so it reaches the caller instead of
@@ -179,7 +179,7 @@ namespace DatevContactExporterGui.Service.Bean
                     case ServiceControllerStatus.Paused:
                         // Impossible case, since there is no pause state implemented in the service.
                         var message = $"The service is in status {serviceController.Status}. "
-                                    + $"Pausing is not implemented in the service, so this should be impossible.";
+                                    + "Pausing is not implemented in the service, so this should be impossible.";
 
                         log.Error(message);
                         // Not caught below either, so it reaches the caller.
