@@ -35,17 +35,17 @@ namespace DatevClient.Starface.Bean
             {
                 // if previously connected then disconnect otherwise a new
                 // connection cannot be established
-                DiconnectImpl();
+                DisconnectImpl();
 
                 // A fresh GUID per call gives every login its own client identifier, even when
                 // reconnecting with the same credentials.
                 var clientIdentifier = string.Format(CLIENT_IDENTIFIER, Guid.NewGuid());
                 log.Info($"Connecting as {clientIdentifier}");
-                var dnp = UciProxyFactory.createWithTransportFactory(
+                var proxyFactory = UciProxyFactory.createWithTransportFactory(
                     new XmppUcpTransportFactory(clientIdentifier, host, XMPP_PORT, true));
                 // The field is assigned only after connect() succeeds, so a failed connect leaves
                 // no unconnected proxy behind.
-                var connectingProxy = dnp.createUciProxy(loginId, passwd);
+                var connectingProxy = proxyFactory.createUciProxy(loginId, passwd);
                 connectingProxy.connect();
                 uciProxy = connectingProxy;
                 log.Info($"Connected as {clientIdentifier}");
@@ -63,7 +63,7 @@ namespace DatevClient.Starface.Bean
             uciProxyLock.EnterWriteLock();
             try
             {
-                DiconnectImpl();
+                DisconnectImpl();
             }
             finally 
             {
@@ -86,7 +86,7 @@ namespace DatevClient.Starface.Bean
             }
         }
 
-        private void DiconnectImpl()
+        private void DisconnectImpl()
         {
             // Only a proxy reporting itself connected is disconnected; any proxy is cleared.
             if (uciProxy != null && uciProxy.getConnectionState()) 
