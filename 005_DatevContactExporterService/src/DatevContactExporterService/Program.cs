@@ -21,29 +21,29 @@ namespace DatevContactExporterService
                     {
                         case "--install":
 
-                            if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals("DatevContactExporterService")))
+                            if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(DatevContactExporterService.SERVICE_NAME)))
                                 ManagedInstallerClass.InstallHelper(new string[] { "/u", Assembly.GetExecutingAssembly().Location });
 
                             ManagedInstallerClass.InstallHelper(new string[] { Assembly.GetExecutingAssembly().Location });
 
-                            if (!EventLog.SourceExists("DATEV SSD Exporter Dienst"))
+                            if (!EventLog.SourceExists(DatevContactExporterService.SOURCE))
                             {
-                                EventLog.CreateEventSource("DATEV SSD Exporter Dienst", "DATEV SDD Exporter");
+                                EventLog.CreateEventSource(DatevContactExporterService.SOURCE, DatevContactExporterService.LOG);
                             }
-                            else if (string.Equals("Application", EventLog.LogNameFromSourceName("DATEV SSD Exporter Dienst", Environment.MachineName)))
+                            else if (string.Equals("Application", EventLog.LogNameFromSourceName(DatevContactExporterService.SOURCE, Environment.MachineName)))
                             {
-                                EventLog.DeleteEventSource("DATEV SSD Exporter Dienst");
-                                EventLog.CreateEventSource("DATEV SSD Exporter Dienst", "DATEV SDD Exporter");
+                                EventLog.DeleteEventSource(DatevContactExporterService.SOURCE);
+                                EventLog.CreateEventSource(DatevContactExporterService.SOURCE, DatevContactExporterService.LOG);
                             }
                             break;
 
                         case "--uninstall":
 
-                            if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals("DatevContactExporterService")))
+                            if (ServiceController.GetServices().Any(serviceController => serviceController.ServiceName.Equals(DatevContactExporterService.SERVICE_NAME)))
                                 ManagedInstallerClass.InstallHelper(new string[] { "/u", Assembly.GetExecutingAssembly().Location });
 
-                            if (EventLog.SourceExists("DATEV SSD Exporter Dienst"))
-                                EventLog.DeleteEventSource("DATEV SSD Exporter Dienst");
+                            if (EventLog.SourceExists(DatevContactExporterService.SOURCE))
+                                EventLog.DeleteEventSource(DatevContactExporterService.SOURCE);
 
                             break;
                     }

@@ -231,7 +231,7 @@ namespace DatevContactExporter.Component
 
                     case SslPolicyErrors.RemoteCertificateNameMismatch:
                     case SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors:
-                        return allowAllHosts ? true : false;
+                        return allowAllHosts;
 
                     case SslPolicyErrors.RemoteCertificateChainErrors:
                         return true;
@@ -256,8 +256,7 @@ namespace DatevContactExporter.Component
 
             using (SHA512 hash = SHA512.Create())
             {
-                Encoding enc = Encoding.UTF8;
-                byte[] result = hash.ComputeHash(enc.GetBytes(input));
+                byte[] result = hash.ComputeHash(Encoding.UTF8.GetBytes(input));
                 
                 foreach (byte b in result)
                 {

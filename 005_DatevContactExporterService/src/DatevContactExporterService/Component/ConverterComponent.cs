@@ -1,5 +1,4 @@
 using DatevClient.DatevSddModel;
-using DatevContactExporter.Commons.Api;
 using System.Collections.Generic;
 
 namespace DatevContactExporterService.Component {
@@ -10,7 +9,7 @@ namespace DatevContactExporterService.Component {
         /// Maps each phone number to its contact name. A number shared by several contacts keeps
         /// the name of the last one, e.g. two contacts with one number give one entry.
         /// </summary>
-        public IDictionary<string, string> convert(List<DatevContact> contacts) {
+        public IDictionary<string, string> Convert(List<DatevContact> contacts) {
             IDictionary<string, string> result = new Dictionary<string, string>();
             foreach (DatevContact contact in contacts) {
                 foreach (string phonenumber in contact.Phonenumbers) {

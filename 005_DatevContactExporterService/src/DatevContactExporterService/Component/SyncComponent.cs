@@ -1,6 +1,7 @@
 using DatevContactExporter.Commons.Api;
 using DatevContactExporter.Commons.Api.Model;
 using DatevContactExporter.Component;
+using DatevClient.DatevSddModel;
 using DatevContactExporterService.Exceptions;
 using Ninject;
 using System;
@@ -107,12 +108,12 @@ namespace DatevContactExporterService.Component {
             ResultCount count = new ResultCount();
             // Any name other than INSTITUTIONS is handled as addressees.
             if (Model.Phonebook.INSTITUTIONS.Equals(phonebook)) {
-                List<DatevClient.DatevSddModel.DatevContact> sddContacts = sddComponent.FetchInstitutions();
+                List<DatevContact> sddContacts = sddComponent.FetchInstitutions();
                 eventLog.WriteEntry(
                     String.Format("Fetched {0} institutions from DATEV SDD.", sddContacts.Count),
                     EventLogEntryType.Information);
 
-                IDictionary<String, String> sddInstitutions = converterComponent.convert(sddContacts);
+                IDictionary<String, String> sddInstitutions = converterComponent.Convert(sddContacts);
                 IDictionary<String, String> sfInstitutions = moduleComponent.GetInstitutions(config);
 
                 IDictionary<String, String> toCreate = new Dictionary<String, String>();
@@ -146,12 +147,12 @@ namespace DatevContactExporterService.Component {
                 moduleComponent.RemoveInstitutions(config, sfInstitutions.Keys.ToList());
             }
             else {
-                List<DatevClient.DatevSddModel.DatevContact> sddContacts = sddComponent.FetchAddressees();
+                List<DatevContact> sddContacts = sddComponent.FetchAddressees();
                 eventLog.WriteEntry(
                     String.Format("Fetched {0} addressees from DATEV SDD.", sddContacts.Count),
                     EventLogEntryType.Information);
 
-                IDictionary<String, String> sddAddressees = converterComponent.convert(sddContacts);
+                IDictionary<String, String> sddAddressees = converterComponent.Convert(sddContacts);
                 IDictionary<String, String> sfAddressees = moduleComponent.GetAddressees(config);
 
                 IDictionary<String, String> toCreate = new Dictionary<String, String>();
