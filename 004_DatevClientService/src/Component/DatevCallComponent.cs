@@ -90,7 +90,7 @@ namespace DatevClient.Service.Component
                 datevCtiData.End = callEvent.EndTime;
 
                 // Called Number
-                datevCtiData.CalledNumber = formatPhonenumber(callEvent.IsCaller ? callEvent.CalledNumber : callEvent.CallerNumber);
+                datevCtiData.CalledNumber = FormatPhonenumber(callEvent.IsCaller ? callEvent.CalledNumber : callEvent.CallerNumber);
 
                 // Gesprächspartnername
                 datevCtiData.Adressatenname = string.Copy(callEvent.IsCaller ? callEvent.CalledName : callEvent.CallerName);
@@ -321,7 +321,7 @@ namespace DatevClient.Service.Component
         }
 
         /// <summary>
-        /// Clears all knwon call data.
+        /// Clears all known call data.
         /// </summary>
         public void ClearCallData()
         {
@@ -393,31 +393,25 @@ namespace DatevClient.Service.Component
                 datevCtiData.DataSource = string.Empty;
             }
 
-            try
+            var datevNotification = GetDatevCtiNotification();
+            if (CallState.REDIRECTED.Equals(callEvent.State) || CallState.TRANSFERED.Equals(callEvent.State))
             {
-                var datevNotification = GetDatevCtiNotification();
-                if (CallState.REDIRECTED.Equals(callEvent.State) || CallState.TRANSFERED.Equals(callEvent.State))
-                {
-                    datevNotification.CallAdressatChanged(datevCtiData);
-                    log.Info($"Pushed CallAdressatChanged event to DATEV: {datevCtiData}");
-                }
-                else if (knownCalls.ContainsKey(callId) && knownCalls[callId].Item2)
-                {
-                    datevNotification.CallStateChanged(datevCtiData);
-                    log.Info($"Pushed CallStateChanged event to DATEV: {datevCtiData}");
-                }
-                else
-                {
-                    datevNotification.NewCall(datevCtiData);
-                    log.Info($"Pushed NewCall event to DATEV: {datevCtiData}");
-                    // knownCalls[callId] is expected to exist here. HandleCallEvent adds the entry
-                    // before it calls this method, and SelectContact only calls it for known
-                    // calls.
-                    knownCalls[callId] = Tuple.Create(knownCalls[callId].Item1, true, knownCalls[callId].Item3);
-                }
+                datevNotification.CallAdressatChanged(datevCtiData);
+                log.Info($"Pushed CallAdressatChanged event to DATEV: {datevCtiData}");
             }
-            finally
+            else if (knownCalls.ContainsKey(callId) && knownCalls[callId].Item2)
             {
+                datevNotification.CallStateChanged(datevCtiData);
+                log.Info($"Pushed CallStateChanged event to DATEV: {datevCtiData}");
+            }
+            else
+            {
+                datevNotification.NewCall(datevCtiData);
+                log.Info($"Pushed NewCall event to DATEV: {datevCtiData}");
+                // knownCalls[callId] is expected to exist here. HandleCallEvent adds the entry
+                // before it calls this method, and SelectContact only calls it for known
+                // calls.
+                knownCalls[callId] = Tuple.Create(knownCalls[callId].Item1, true, knownCalls[callId].Item3);
             }
         }
 
@@ -430,15 +424,13 @@ namespace DatevClient.Service.Component
             // Class id of the running DATEV object, looked up in the running object table.
             Guid datevClsId = new Guid("A299D197-E7C3-43E2-8ACC-C608FC2A7806");
             uint reserved = 0;
-            object _pDatevNotification;
+            object activeObject;
 
             // The returned HRESULT is ignored. Failure shows up only as a null object, which leads
             // to the exception below.
-            OleComponent.GetActiveObject(ref datevClsId, ref reserved, out _pDatevNotification);
+            OleComponent.GetActiveObject(ref datevClsId, ref reserved, out activeObject);
 
-            IDatevCtiNotification datevNotification = _pDatevNotification as IDatevCtiNotification;
-
-            _pDatevNotification = null;
+            IDatevCtiNotification datevNotification = activeObject as IDatevCtiNotification;
 
             if (datevNotification == null)
             {
@@ -456,7 +448,7 @@ namespace DatevClient.Service.Component
             Clear();
         }
 
-        private string formatPhonenumber(string phonenumber)
+        private string FormatPhonenumber(string phonenumber)
         {
             try
             {

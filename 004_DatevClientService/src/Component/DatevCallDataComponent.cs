@@ -266,7 +266,7 @@ namespace DatevClient.Service.Component
         /// Tries to identify the DATEV contact.
         /// </para>
         /// <para>
-        /// Sets the identified DATEV contact to the provided call data if identification is successfull.
+        /// Sets the identified DATEV contact to the provided call data if identification is successful.
         /// </para>
         ///
         /// <see cref="IDatevCtiData"/>
@@ -288,11 +288,11 @@ namespace DatevClient.Service.Component
                 // selection dialog opens.
                 if (!"".Equals(callData.AdressatenId))
                 {
-                    foreach (DatevContact addressee in foundContacts)
+                    foreach (DatevContact contact in foundContacts)
                     {
-                        if (callData.AdressatenId != null && callData.AdressatenId.Equals(addressee.Id))
+                        if (callData.AdressatenId != null && callData.AdressatenId.Equals(contact.Id))
                         {
-                            if (addressee is Addressee institution)
+                            if (contact is Addressee addressee)
                             {
                                 // Addressee results are copied with the id and name given by
                                 // DATEV, while their phone numbers, type, address and email are
@@ -300,13 +300,12 @@ namespace DatevClient.Service.Component
                                 foundContact = new Addressee(
                                     callData.AdressatenId,
                                     callData.Adressatenname,
-                                    institution.Phonenumbers
+                                    addressee.Phonenumbers
                                 );
 
-                                var tmp = (Addressee)addressee;
-                                if (tmp.Type != null)
+                                if (addressee.Type != null)
                                 {
-                                    ((Addressee)foundContact).Type = tmp.Type;
+                                    ((Addressee)foundContact).Type = addressee.Type;
                                 }
                             }
                             else
@@ -314,31 +313,31 @@ namespace DatevClient.Service.Component
                                 foundContact = new Institution(
                                     callData.AdressatenId,
                                     callData.Adressatenname,
-                                    addressee.Phonenumbers
+                                    contact.Phonenumbers
                                 );
                             }
 
-                            if (addressee.Address != null)
+                            if (contact.Address != null)
                             {
-                                foundContact.Address = addressee.Address;
+                                foundContact.Address = contact.Address;
                             }
 
-                            foundContact.MultipleAddresses = addressee.MultipleAddresses;
+                            foundContact.MultipleAddresses = contact.MultipleAddresses;
 
-                            if (addressee.Email != null)
+                            if (contact.Email != null)
                             {
-                                foundContact.Email = addressee.Email;
+                                foundContact.Email = contact.Email;
                             }
-                            foundContact.MultipleEmails = addressee.MultipleEmails;
+                            foundContact.MultipleEmails = contact.MultipleEmails;
 
                             // Renames the copy to the name DATEV sent; the object returned by the
                             // contact lookup keeps its name.
-                            if (!string.IsNullOrEmpty(callData.Adressatenname) && !callData.Adressatenname.Equals(addressee.Name))
+                            if (!string.IsNullOrEmpty(callData.Adressatenname) && !callData.Adressatenname.Equals(contact.Name))
                             {
                                 foundContact.Name = callData.Adressatenname;
                             }
 
-                            log.Info($"Identified contact as {addressee}.");
+                            log.Info($"Identified contact as {contact}.");
                             break;
                         }
                     }

@@ -54,10 +54,9 @@ namespace DatevClient.Service.Component
             {
                 CallEvent newEvent = new CallEvent(call, uciLineConfigComponent.LinePrefix);
 
-                CallState tmpState = CallState.HANGUP;
                 // The HANGUP that follows an id change belongs to the replaced leg, so it is
                 // swallowed once and the id is removed from the set.
-                if (tmpState.Equals(newEvent.State) && ignoreNextHangup.Contains(newEvent.UciId))
+                if (CallState.HANGUP.Equals(newEvent.State) && ignoreNextHangup.Contains(newEvent.UciId))
                 {
                     ignoreNextHangup.Remove(newEvent.UciId);
                     return;
@@ -74,9 +73,8 @@ namespace DatevClient.Service.Component
                     // number is dropped.
                     if (lastEvent.CalledNumber.Equals(newEvent.CallerNumber) && lastEvent.CalledNumber.Equals(newEvent.CalledNumber)) return;
                     if (newEvent.CallerNumber.Equals(newEvent.CalledNumber)) return;
-                    tmpState = CallState.CONNECTED;
                     // A CONNECTED update after an outgoing state is dropped.
-                    if (tmpState.Equals(newEvent.State) && lastEvent.IsStateOutgoing) return;
+                    if (CallState.CONNECTED.Equals(newEvent.State) && lastEvent.IsStateOutgoing) return;
                 }
                 else
                 {
@@ -110,26 +108,23 @@ namespace DatevClient.Service.Component
                         switch (newEvent.State)
                         {
                             case CallState.RINGING:
-                                tmpState = CallState.RINGING;
                                 // Ringing again after RINGING or REDIRECTED means the call moved
                                 // to another destination, so it is reported as REDIRECTED.
-                                if (tmpState.Equals(lastEvent.State) || (tmpState = CallState.REDIRECTED).Equals(lastEvent.State))
+                                if (CallState.RINGING.Equals(lastEvent.State) || CallState.REDIRECTED.Equals(lastEvent.State))
                                 {
                                     newEvent.State = CallState.REDIRECTED;
                                 }
                                 break;
                             case CallState.CONNECTED:
-                                tmpState = CallState.CONNECTED;
                                 // A second CONNECTED on a connected call is reported as a
                                 // transfer.
-                                if (tmpState.Equals(lastEvent.State))
+                                if (CallState.CONNECTED.Equals(lastEvent.State))
                                 {
                                     newEvent.State = CallState.TRANSFERED;
                                 }
                                 break;
                             case CallState.HANGUP:
-                                tmpState = CallState.RINGING;
-                                if (tmpState.Equals(lastEvent.State))
+                                if (CallState.RINGING.Equals(lastEvent.State))
                                 {
                                     newEvent.State = CallState.UNANSWERED;
                                     // The end time is the start time plus the UCI duration in
@@ -145,8 +140,7 @@ namespace DatevClient.Service.Component
                         switch (newEvent.State)
                         {
                             case CallState.CONNECTED:
-                                tmpState = CallState.CONNECTED;
-                                if (tmpState.Equals(lastEvent.State))
+                                if (CallState.CONNECTED.Equals(lastEvent.State))
                                 {
                                     newEvent.State = CallState.TRANSFERED;
                                 }
@@ -199,7 +193,7 @@ namespace DatevClient.Service.Component
                     case CallState.UNANSWERED:
                         // Final states stay registered for about one second, so late duplicates
                         // are still matched and suppressed, then they are removed.
-                        SheduleDeregisterCall(newEvent);
+                        ScheduleDeregisterCall(newEvent);
                         break;
                 }
 
@@ -282,7 +276,7 @@ namespace DatevClient.Service.Component
                             continue;
                     }
                     callEvents[lastEvent.UciId] = lastEvent;
-                    SheduleDeregisterCall(lastEvent);
+                    ScheduleDeregisterCall(lastEvent);
 
                     log.Debug(String.Format("Throw event from TelephonyState {0}:{1}", telephonyState.ToString(), lastEvent));
                     new Task(() => { datevCallComponent.HandleCallEvent(lastEvent); }).Start();
@@ -294,7 +288,7 @@ namespace DatevClient.Service.Component
         /// async void, so the caller does not wait; it removes the entry by UCI id about one second
         /// later.
         /// </summary>
-        private async void SheduleDeregisterCall(CallEvent finalEvent)
+        private async void ScheduleDeregisterCall(CallEvent finalEvent)
         {
             await Task.Delay(1000);
 
@@ -391,7 +385,7 @@ namespace DatevClient.Service.Component
         {
             try
             {
-                Guid uciId = Guid.Parse(callId); // parse callId to uci is and check
+                Guid uciId = Guid.Parse(callId); // parse callId to a UCI id and check it
                 UciCallRequests uciCallRequests = (UciCallRequests)starfaceRemote.GetUciProxy().getRequests(typeof(UciCallRequests));
                 string hangupId = null;
 

@@ -52,11 +52,11 @@ namespace DatevClient.Service.Component
                 if (taskWaiting) return;
 
                 taskWaiting = true;
-                SheduleHandleTelephonyState();
+                ScheduleHandleTelephonyState();
             }
         }
 
-        private async void SheduleHandleTelephonyState()
+        private async void ScheduleHandleTelephonyState()
         {
             await Task.Delay(1000);
 
