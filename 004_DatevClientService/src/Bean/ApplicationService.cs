@@ -99,7 +99,7 @@ namespace DatevClient.Service.Bean
                 {
                     starfaceService.Connect();
                 }
-                catch (StarfaceConnectionException e)
+                catch (StarfaceConnectionException)
                 {
                     applicationEventHandler.ApplicationInit();
                 }

@@ -26,7 +26,7 @@ namespace DatevClient.Service.Bean
                 // executable needs the entry set again.
                 registry.SetValue(assembly.GetName().Name, assembly.Location);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -40,7 +40,7 @@ namespace DatevClient.Service.Bean
                 // Throws if the value is absent, which the catch turns into a no-op.
                 registry.DeleteValue(assembly.GetName().Name);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -54,7 +54,7 @@ namespace DatevClient.Service.Bean
 
                 return registry.GetValueNames().Contains(assembly.GetName().Name);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
 

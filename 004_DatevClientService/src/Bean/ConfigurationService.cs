@@ -20,25 +20,25 @@ namespace DatevClient.Service.Bean
         {
             // The roaming per-user config lives in a directory named after the version, beside
             // siblings for older versions.
-            String actualConfigFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoaming).FilePath;
+            String currentConfigFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoaming).FilePath;
 
-            if (File.Exists(actualConfigFile))
+            if (File.Exists(currentConfigFile))
             {
                 log.Info("Actual configuration file found.");
                 return;
             }
 
-            String actualDirectory = Path.GetDirectoryName(actualConfigFile);
+            String currentDirectory = Path.GetDirectoryName(currentConfigFile);
             // Every sibling of the current version directory is treated as a candidate former
             // version; on a profile's first start there is no such directory and no former version.
-            String versionsDirectory = Directory.GetParent(actualDirectory).ToString();
+            String versionsDirectory = Directory.GetParent(currentDirectory).ToString();
             string[] parentsSubdirectories = Directory.Exists(versionsDirectory) ? Directory.GetDirectories(versionsDirectory) : new string[0];
 
             String newestFormerConfigFile = null;
             String newestFormerVersion = null;
             foreach (string sub in parentsSubdirectories)
             {
-                if (!sub.Equals(actualDirectory))
+                if (!sub.Equals(currentDirectory))
                 {
                     String directory = Path.GetFileName(sub);
                     if (newestFormerVersion == null || !IsVersionLessOrEqual(directory, newestFormerVersion))
@@ -61,8 +61,8 @@ namespace DatevClient.Service.Bean
 
             log.Info($"Found former configuration file {newestFormerConfigFile}.");
             // The current version's directory is made only when its settings are first saved.
-            Directory.CreateDirectory(actualDirectory);
-            File.Copy(newestFormerConfigFile, actualConfigFile);
+            Directory.CreateDirectory(currentDirectory);
+            File.Copy(newestFormerConfigFile, currentConfigFile);
             // Reloads so the copied values take effect in this run.
             Settings.Default.Reload();
         }

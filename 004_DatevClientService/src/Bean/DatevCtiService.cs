@@ -41,7 +41,7 @@ namespace DatevClient.Service.Bean
         {
             // Type library GUID of the telephony base; the same GUID identifies the embedded
             // Buddylib interop types.
-            var guid = new System.Guid("7B4140CC-B0A3-4766-A412-AC7BB5EE85B1");
+            var guid = new Guid("7B4140CC-B0A3-4766-A412-AC7BB5EE85B1");
             ITypeLib typeLib;
             // Version 1.0 is requested; any non-zero result counts as not installed.
             uint errorCode = OleComponent.LoadRegTypeLib(ref guid, 1, 0, 0, out typeLib);
@@ -110,12 +110,12 @@ namespace DatevClient.Service.Bean
             callComponent.PushCallNote(datevCtiData);
         }
 
-        public void SelectContact(System.Guid callId, DatevContact contact)
+        public void SelectContact(Guid callId, DatevContact contact)
         {
             callComponent.SelectContact(callId, contact);
         }
 
-        public void CloseCall(System.Guid callId)
+        public void CloseCall(Guid callId)
         {
             callComponent.CloseCall(callId);
         }

@@ -27,7 +27,7 @@ namespace DatevClient.Service.Bean
                 log.Info("Successfully started DATEV SDD.");
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 log.Warn("DATEV SDD is not available.");
                 return false;
@@ -52,7 +52,7 @@ namespace DatevClient.Service.Bean
 
                 log.Info($"Successfully fetched {addressees.Count} addressees and {institutions.Count} institutions.");
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 log.Warn("Fetching contacts failed.");
             }
@@ -73,7 +73,7 @@ namespace DatevClient.Service.Bean
                 string formattedPhonenumber = new Phonenumber(phonenumber).ToStarfaceNumber();
                 return contacts.FindAll(x => x.Phonenumbers.Contains(formattedPhonenumber));
             }
-            catch (Phonenumber.IllegalPhonenumberException e)
+            catch (Phonenumber.IllegalPhonenumberException)
             {
                 return contacts.FindAll(x => x.Phonenumbers.Contains(phonenumber));
             }

@@ -61,7 +61,7 @@ namespace DatevClient.Service.Bean
                 // swallowed.
                 throw (e);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }

@@ -149,7 +149,7 @@ namespace DatevClient.Service.Component
         {
             lock (lockObj)
             {
-                return (uciProxy != null) ? bool.Parse(uciProxy.getConnectionState().ToString()) : false;
+                return uciProxy != null && uciProxy.getConnectionState();
             }
         }
 

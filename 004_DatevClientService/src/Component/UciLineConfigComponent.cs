@@ -21,7 +21,7 @@ namespace DatevClient.Service.Component
         /// Lock waits are limited to 100 ms; a timeout throws from ReaderWriterLock instead of
         /// blocking.
         /// </summary>
-        private int LOCK_TIMEOUT = 100;
+        private const int LOCK_TIMEOUT = 100;
         private readonly ReaderWriterLock rwl = new ReaderWriterLock();
         private string linePrefix = "";
         private string countryCode = "";
