@@ -38,7 +38,7 @@ namespace DatevClient.Frontend.Controller
 
         [Inject] public App app { private get; set; }
         [Inject] public IAutostartService autostartService { private get; set; }
-        [Inject] public IStarfaceService cyterenService { private get; set; }
+        [Inject] public IStarfaceService starfaceService { private get; set; }
         [Inject] public IWarningHandler warningHandler { private get; set; }
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace DatevClient.Frontend.Controller
                 // Automatic send and auto-open options stay disabled unless the stored license
                 // parses as the full version.
                 FullVersionOptionsCanvas.IsEnabled = LicenseVersion.FULL.Equals(licenseVersion);
-                SaveButton.Content = cyterenService.Connected() ? i18n.messages.Save : i18n.messages.Connect;
+                SaveButton.Content = starfaceService.Connected() ? i18n.messages.Save : i18n.messages.Connect;
             });
         }
 
@@ -207,7 +207,7 @@ namespace DatevClient.Frontend.Controller
             // The password is copied into settings before connecting, so Connect can use the value
             // just typed.
             Settings.Default.StarfacePassword = CyterenPasswordBox.Password;
-            if (cyterenService.Connected())
+            if (starfaceService.Connected())
             {
                 Settings.Default.Save();
                 Visibility = Visibility.Collapsed;
@@ -221,7 +221,7 @@ namespace DatevClient.Frontend.Controller
                 {
                     try
                     {
-                        cyterenService.Connect();
+                        starfaceService.Connect();
                     }
                     catch (StarfaceConnectionException)
                     {

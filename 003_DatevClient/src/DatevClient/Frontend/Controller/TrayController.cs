@@ -10,7 +10,6 @@ using DatevClient.Service.Api.Model;
 using Hardcodet.Wpf.TaskbarNotification;
 using Ninject;
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
@@ -41,7 +40,7 @@ namespace DatevClient.Frontend.Controller
 
         [Inject] public App app { private get; set; }
         [Inject] public ISettingsWindow settingsWindow { private get; set; }
-        [Inject] public IStarfaceService cyterenService { private get; set; }
+        [Inject] public IStarfaceService starfaceService { private get; set; }
         [Inject] public IWarningHandler warningHandler { private get; set; }
         [Inject] public ICallEventHandler callEventHandler { private get; set; }
 
@@ -68,11 +67,11 @@ namespace DatevClient.Frontend.Controller
 
             connectItem = new MenuItem();
             connectItem.Header = i18n.messages.ConnectStarface;
-            connectItem.Click += ConnectCyteren;
+            connectItem.Click += ConnectStarface;
 
             disconnectItem = new MenuItem();
             disconnectItem.Header = i18n.messages.DisconnectStarface;
-            disconnectItem.Click += DisconnectCyteren;
+            disconnectItem.Click += DisconnectStarface;
 
             openCallWindowItem = new MenuItem();
             openCallWindowItem.Header = i18n.messages.OpenCallNotesWindow;
@@ -104,7 +103,7 @@ namespace DatevClient.Frontend.Controller
             Application.Current.Shutdown();
         }
 
-        private void ConnectCyteren(object sender, RoutedEventArgs e)
+        private void ConnectStarface(object sender, RoutedEventArgs e)
         {
             // Connects on a worker thread so the tray menu stays responsive; a failed login only
             // shows a warning.
@@ -112,7 +111,7 @@ namespace DatevClient.Frontend.Controller
             {
                 try
                 {
-                    cyterenService.Connect();
+                    starfaceService.Connect();
                 }
                 catch (StarfaceConnectionException)
                 {
@@ -122,9 +121,9 @@ namespace DatevClient.Frontend.Controller
         }
 
 
-        private void DisconnectCyteren(object sender, RoutedEventArgs e)
+        private void DisconnectStarface(object sender, RoutedEventArgs e)
         {
-            cyterenService.Disconnect();
+            starfaceService.Disconnect();
         }
 
         public void Show()
@@ -197,7 +196,7 @@ namespace DatevClient.Frontend.Controller
             app.InvokeIfNeeded(() =>
             {
                 Uri iconPath;
-                if (cyterenService.Connected())
+                if (starfaceService.Connected())
                 {
                     connectItem.IsEnabled = false;
                     disconnectItem.IsEnabled = true;

@@ -81,7 +81,7 @@ namespace DatevClient.Frontend.EventHandler
         }
 
         /// <summary>
-        /// <see cref="IEventHandler.HandleCallEvent(Guid, IDatevCtiData, CallEvent, DatevContact)"/>
+        /// <see cref="ICallEventHandler.HandleCallEvent(Guid, IDatevCtiData, CallEvent, DatevContact)"/>
         /// </summary>
         public void HandleCallEvent(Guid callId, IDatevCtiData datevCtiData, CallEvent callEvent, DatevContact foundContact)
         {
@@ -224,7 +224,7 @@ namespace DatevClient.Frontend.EventHandler
         }
 
         /// <summary>
-        /// <see cref="IEventHandler.OpenCallWindow"/>
+        /// <see cref="ICallEventHandler.OpenCallWindow"/>
         /// </summary>
         public void OpenCallWindow(IDatevCtiData datevCtiData, CallEvent callEvent, DatevContact contact)
         {
@@ -262,7 +262,7 @@ namespace DatevClient.Frontend.EventHandler
         }
 
         /// <summary>
-        /// <see cref="IEventHandler.CloseCallWindow"/>
+        /// <see cref="ICallEventHandler.CloseCallWindow"/>
         /// </summary>
         public void CloseCallWindow(Guid callId)
         {

@@ -61,8 +61,8 @@ namespace DatevClient.Frontend.Util
         {
             if (source != null)
             {
-                var childs = GetChildObjects(source);
-                foreach (DependencyObject child in childs)
+                var children = GetChildObjects(source);
+                foreach (DependencyObject child in children)
                 {
                     if (child != null && child is T)
                     {
