@@ -27,7 +27,7 @@ using CallState = DatevClient.Service.Api.Model.CallState;
 
 namespace Datev.Tests
 {
-    /// <summary>The client's service layer (004, 008) through its kernel with the stand-ins.</summary>
+    /// <summary>The client's service layer (DatevClient.Service, DatevClient.Starface) through its kernel with the stand-ins.</summary>
     public class ClientServiceTest
     {
         private readonly IKernel kernel = Get();
